@@ -20,10 +20,13 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
 using VBClassicExtensibility;
 using CalsaFen.Interop.Stdole;
+using CalsaFen.Utilities;
 using OfficeCore = Microsoft.Office.Core;
 
 namespace CalsaFen.HostExtensibility.Implementations
 {
+    using Properties = VBClassicExtensibility.Properties;
+
     /// <summary>
     /// Callers own every wrapper this class returns and must test it for null, since failures come
     /// back as null rather than exceptions. Each successful call creates a new wrapper, so each one

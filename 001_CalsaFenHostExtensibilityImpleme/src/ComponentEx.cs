@@ -319,7 +319,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 // When the host supports VB6 the duplicate lookup is skipped and the designer
                 // itself is left to accept or reject the name. For other languages a clash with
                 // another component throws ControlNameDuplicatedException.
-                if (m_host.SupportedLanguages.Contains(Languages.VB6))
+                if (m_host.SupportedLanguages.Contains(Languages.VisualBasic6))
                 {
                     existingNewComponent = null;
                 }
@@ -1997,7 +1997,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             // Enum members are matched by their item text and stored as a short. For example
             // "vbCenter" finds value 2 and assigns (short)2. Text that matches no item is left as
             // given.
-            if (memberType.Kind == TypeKind.Enum)
+            if (memberType.Kind == TypeKind.TypeKindEnum)
             {
                 List<EnumValueItem> enumValueItems = memberType.GetEnumValueItems(RemoveTypeNameFromEnumItemText.No);
                 if (enumValueItems != null)
@@ -2120,7 +2120,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             {
                 foreach (IType type in types)
                 {
-                    if (type.Kind == TypeKind.Class)
+                    if (type.Kind == TypeKind.TypeKindClass)
                     {
                         if (type.FullName == componentTypeFullName)
                         {
@@ -2409,7 +2409,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                         break;
                     default:
                     {
-                        defaultNameTag = StringLibrary.GetShortNameFromFullName(typeFullName, Languages.VB6);
+                        defaultNameTag = StringLibrary.GetShortNameFromFullName(typeFullName, Languages.VisualBasic6);
                     }
                         break;
                 }

@@ -10,6 +10,7 @@
  * exceptions to the host.
  */
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 using CalsaFen.OperatingSystemDependencies.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,8 @@ using VBClassicExtensibility;
 
 namespace CalsaFen.HostExtensibility.Implementations
 {
+    using Properties = VBClassicExtensibility.Properties;
+
     /// <summary>
     /// Implementation of designer host. 
     /// </summary>
@@ -39,7 +42,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         private readonly IRegistry m_registry;
         private readonly Host m_host;
         /// <summary>
-        /// The initializer is overwritten in the constructor, which sets Languages.VB6 for every
+        /// The initializer is overwritten in the constructor, which sets Languages.VisualBasic6 for every
         /// instance.
         /// </summary>
         private readonly Languages m_language = default(Languages);
@@ -715,7 +718,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                     result.Add(c);
                     numberOfChildren = 1;
                     currentResult = GetNewResultCollection(c, componentViewKind, result);
-                    c.GetChildrenControls(allComponents, validComponents, componentViewKind, excludeComponentsOptions, ControlSortOrder.NonSorted,
+                    c.GetChildrenControls(allComponents, validComponents, componentViewKind, excludeComponentsOptions, ControlSortOrder.SortByNone,
                                                                                Recursive.Yes, "", numberOfChildren, currentResult, ref parentControlIndex);
                 }
             }
@@ -1112,7 +1115,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             m_registry = registry;
             m_host = host;
             m_projectItem = projectItem;
-            m_language = Languages.VB6;
+            m_language = Languages.VisualBasic6;
             m_kind = DesignerHostKind.DesignerWindow;
 
             InitializeInternal();

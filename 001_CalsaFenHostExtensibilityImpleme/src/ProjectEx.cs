@@ -15,6 +15,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 using CalsaFen.OperatingSystemDependencies.Interfaces;
 using VBClassicExtensibility;
 
@@ -87,7 +88,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             m_host = host;
             m_traceableComObjectProject = traceableComObjectProject;
             m_project = traceableComObjectProject.ComObject;
-            m_language = Languages.Vb6;
+            m_language = Languages.VisualBasic6;
         }
 
         public Languages ProgrammingLanguage
@@ -108,7 +109,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             get
             {
                 string key = null;
-                string fileName = GetFileName(NameWithPath.Yes);
+                string fileName = GetFileName(NameWithPath.WithPath);
                 if (!string.IsNullOrEmpty(fileName))
                     key = fileName;
                 else
@@ -128,7 +129,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             string fileFullName = GetFileFullName();
             if (!string.IsNullOrEmpty(fileFullName))
             {
-                if (nameWithPath == NameWithPath.No)
+                if (nameWithPath == NameWithPath.WithoutPath)
                     fileName = PathLibrary.GetFileNameFromPath(fileFullName);
                 else
                     fileName = fileFullName;
@@ -200,7 +201,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                                 {
                                     if (!string.IsNullOrEmpty(outputFileName))
                                     {
-                                        if (string.Compare(reference.GetFileName(NameWithPath.No), outputFileName, StringComparison.OrdinalIgnoreCase) == 0)
+                                        if (string.Compare(reference.GetFileName(NameWithPath.WithoutPath), outputFileName, StringComparison.OrdinalIgnoreCase) == 0)
                                         {
                                             isReferencing = true;
                                             break;
@@ -490,7 +491,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             if (referencedProject is object)
             {
-                string referencedProjectFileName = referencedProject.GetFileName(NameWithPath.Yes);
+                string referencedProjectFileName = referencedProject.GetFileName(NameWithPath.WithPath);
                 // The Reference returned by AddFromFile is discarded, so nothing here keeps or
                 // releases it.
                 _ = m_project.References.AddFromFile(referencedProjectFileName);
@@ -1203,7 +1204,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     // GetFileName returns "" for a project with no file name, so the directory and
                     // destination are then built from an empty base path.
-                    string projectFileName = GetFileName(NameWithPath.Yes);
+                    string projectFileName = GetFileName(NameWithPath.WithPath);
                     string currentDirectory = PathLibrary.GetDirectoryNameFromPath(projectFileName);
                     string targetProjectItemsParentFolderFullName = currentDirectory;
                     if (!string.IsNullOrEmpty(projectItemsParentFolderName))
@@ -1315,7 +1316,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         private string GetPropertyFromProjectFile(string propertyName)
         {
             string returnedValue = "";
-            string projectFileName = GetFileName(NameWithPath.Yes);
+            string projectFileName = GetFileName(NameWithPath.WithPath);
             if (string.IsNullOrEmpty(projectFileName))
             {
             }

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 
 #pragma warning disable IDE0060
 
@@ -193,7 +194,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                     classification = ProjectItemClassification.NonFolderKind;
                     if (!string.IsNullOrEmpty(projectItemFullNameMatchingRegularExpression))
                     {
-                        projectItemNameToMatch = projectItemEx.GetFileName(NameWithPath.Yes);
+                        projectItemNameToMatch = projectItemEx.GetFileName(NameWithPath.WithPath);
                         if (string.IsNullOrEmpty(projectItemNameToMatch))
                             projectItemNameToMatch = projectItemEx.Name;
                         if (!string.IsNullOrEmpty(projectItemNameToMatch))
@@ -317,13 +318,13 @@ namespace CalsaFen.HostExtensibility.Implementations
 
                     case ProjectItemNameKind.FileFullName:
                         {
-                            projectItemNameToEvaluate = projectItem.GetFileName(NameWithPath.Yes);
+                            projectItemNameToEvaluate = projectItem.GetFileName(NameWithPath.WithPath);
                             break;
                         }
 
                     case ProjectItemNameKind.FileSimpleName:
                         {
-                            projectItemNameToEvaluate = projectItem.GetFileName(NameWithPath.No);
+                            projectItemNameToEvaluate = projectItem.GetFileName(NameWithPath.WithoutPath);
                             break;
                         }
                 }
@@ -378,9 +379,9 @@ namespace CalsaFen.HostExtensibility.Implementations
             string key = "";
             if (projectItemEx is object)
             {
-                if (m_host.Version == HostVersion.Vb6)
+                if (m_host.Version == HostVersion.VB6)
                 {
-                    key = projectItemEx.GetFileName(NameWithPath.No);
+                    key = projectItemEx.GetFileName(NameWithPath.WithoutPath);
                     if (string.IsNullOrEmpty(key))
                         key = projectItemEx.Name;
                 }
@@ -389,7 +390,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                     key = projectItemEx.Name;
                 }
 
-                key = key + "_" + projectItemEx.GetFileName(NameWithPath.Yes);
+                key = key + "_" + projectItemEx.GetFileName(NameWithPath.WithPath);
             }
 
             return key;

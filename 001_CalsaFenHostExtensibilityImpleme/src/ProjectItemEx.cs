@@ -13,11 +13,14 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 using CalsaFen.OperatingSystemDependencies.Interfaces;
 using VBClassicExtensibility;
 
 namespace CalsaFen.HostExtensibility.Implementations
 {
+    using Properties = VBClassicExtensibility.Properties;
+
     using System.Diagnostics;
 
     /// <summary>

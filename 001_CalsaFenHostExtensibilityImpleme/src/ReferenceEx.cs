@@ -9,6 +9,7 @@
 using System;
 using System.Globalization;
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 using CalsaFen.OperatingSystemDependencies.Interfaces;
 using VBClassicExtensibility;
 
@@ -59,7 +60,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             IAssembly retValue = null;
 
             // get the type library file name
-            var typeLibFileName = GetFileName(NameWithPath.FullName);
+            var typeLibFileName = GetFileName(NameWithPath.WithPath);
             // An empty file name means no assembly is loaded and null is returned. This covers a
             // path the environment cannot supply as well as a handled failure in GetFileName.
             if (!string.IsNullOrEmpty(typeLibFileName))
@@ -422,7 +423,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                     // FullName returns the path as it is. Any other choice resolves the
                     // type-library file through AssemblyEx and keeps only the name of the resource
                     // file.
-                    if (nameWithPath == NameWithPath.FullName)
+                    if (nameWithPath == NameWithPath.WithPath)
                     {
                         retValue = fileFullName;
                     }
@@ -468,7 +469,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             // empty result is returned as it is.
             if (retValue.Length > 0)
             {
-                if (nameWithPath == NameWithPath.NameOnly)
+                if (nameWithPath == NameWithPath.WithoutPath)
                 {
                     retValue = PathLibrary.GetFileNameFromPath(retValue);
                 }

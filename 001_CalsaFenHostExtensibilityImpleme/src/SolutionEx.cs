@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 using CalsaFen.OperatingSystemDependencies.Interfaces;
 using VBClassicExtensibility;
 
@@ -255,7 +256,10 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         public void Close(bool saveFirst)
         {
-            CloseInternal(saveFirst);
+            var queryCloseSolutionEventArgs = new QueryCloseSolutionEventArgs();
+            QueryCloseSolution?.Invoke(this, queryCloseSolutionEventArgs);
+            if (!queryCloseSolutionEventArgs.Cancel)
+                CloseInternal(saveFirst);
         }
 
         /// <summary>
@@ -268,7 +272,7 @@ namespace CalsaFen.HostExtensibility.Implementations
 
             if (!string.IsNullOrEmpty(fileName))
             {
-                if (nameWithPath == NameWithPath.Without)
+                if (nameWithPath == NameWithPath.WithoutPath)
                 {
                     fileName = PathLibrary.GetFileNameFromPath(fileName);
                 }
@@ -338,10 +342,10 @@ namespace CalsaFen.HostExtensibility.Implementations
                         {
                             // This call may return null, which the following test and the
                             // disposing finally block both allow for.
-                            projects = GetListOfSolutionProjectsToProcess(Languages.VBClassic);
+                            projects = GetListOfSolutionProjectsToProcess(Languages.VisualBasic6);
                             if (projects != null && projects.Count == 1)
                             {
-                                fileName = projects[0].GetFileName(NameWithPath.With);
+                                fileName = projects[0].GetFileName(NameWithPath.WithPath);
                             }
                         }
                     }
@@ -1106,7 +1110,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             /// <summary>
             /// Picks the value to compare according to the name kind. FileNameWithoutExtention
             /// strips the extension from the bare file name, so "C:\Src\Lib.vbp" compares as "Lib";
-            /// FileNameWithExtention passes NameWithPath.With and therefore compares the full path.
+            /// FileNameWithExtention passes NameWithPath.WithPath and therefore compares the full path.
             /// </summary>
             internal void CheckProjectExName(ProjectEx projectEx, ref bool cancel)
             {
@@ -1120,7 +1124,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                             comparedElement = projectEx.UniqueName;
                             break;
                         case ProjectNameKind.FileNameWithoutExtention:
-                            comparedElement = projectEx.GetFileName(NameWithPath.Without);
+                            comparedElement = projectEx.GetFileName(NameWithPath.WithoutPath);
                             if (!string.IsNullOrEmpty(comparedElement))
                             {
                                 comparedElement = PathLibrary.GetFileNameWithoutExtension(comparedElement);
@@ -1128,7 +1132,7 @@ namespace CalsaFen.HostExtensibility.Implementations
 
                             break;
                         case ProjectNameKind.FileNameWithExtention:
-                            comparedElement = projectEx.GetFileName(NameWithPath.With);
+                            comparedElement = projectEx.GetFileName(NameWithPath.WithPath);
                             break;
                         case ProjectNameKind.Name:
                             comparedElement = projectEx.Name;

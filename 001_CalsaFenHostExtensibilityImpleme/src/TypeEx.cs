@@ -9,6 +9,7 @@
  */
 using Microsoft.Win32;
 using CalsaFen.HostExtensibility.Abstractions;
+using CalsaFen.Utilities;
 using CalsaFen.OperatingSystemDependencies.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -446,7 +447,7 @@ namespace CalsaFen.HostExtensibility.Implementations
          // The namespace is the text before the last dot, for example "Custom" from
          // "Custom.ScaleModeConstants".
          m_typeNamespace = StringLibrary.GetStringBeforeLastOccurrenceOfString(typeFullName, ".", ReturnExpressionIfDelimiterNotFound.No, IgnoreCase.No);
-         m_typeName = StringLibrary.GetShortNameFromFullName(typeFullName, Languages.VB);
+         m_typeName = StringLibrary.GetShortNameFromFullName(typeFullName, Languages.VisualBasic6);
          m_typeKind = typekind;
          m_typeCode = typeCode;
       }

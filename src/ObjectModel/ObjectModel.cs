@@ -1,0 +1,24 @@
+// The add-in's object model: the base of its extensions and the policy that decides whether
+// closing may go ahead.
+using System.Collections.Generic;
+
+namespace CalsaFen.ObjectModel
+{
+    public enum CloseReason { CloseSolution }
+
+    public abstract class ExtensionBase
+    {
+    }
+
+    public class ClosePolicy
+    {
+        private readonly HashSet<CloseReason> m_preventedReasons;
+
+        public ClosePolicy(params CloseReason[] preventedReasons)
+        {
+            m_preventedReasons = new HashSet<CloseReason>(preventedReasons);
+        }
+
+        public bool PreventProjectClosing(CloseReason closeReason) => m_preventedReasons.Contains(closeReason);
+    }
+}

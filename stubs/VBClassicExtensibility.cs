@@ -1,0 +1,459 @@
+// Stand-in for the classic VB6 IDE's extensibility interop (VBClassicExtensibility): a plain in-memory host, not the IDE.
+// Collections are 1-based and take an index or a name, as the IDE's do; the state is what the callers put in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+
+namespace VBClassicExtensibility
+{
+    public enum vbext_ComponentType { vbext_ct_StdModule = 1, vbext_ct_ClassModule = 2, vbext_ct_MSForm = 3, vbext_ct_ResFile = 4, vbext_ct_VBForm = 5, vbext_ct_VBMDIForm = 6, vbext_ct_PropPage = 7, vbext_ct_UserControl = 8, vbext_ct_DocObject = 9, vbext_ct_RelatedDocument = 10, vbext_ct_ActiveXDesigner = 11 }
+    public enum vbext_RefKind { vbext_rk_TypeLib = 0, vbext_rk_Project = 1 }
+    public enum vbext_ProjectType { vbext_pt_StandardExe = 0, vbext_pt_ActiveXExe = 1, vbext_pt_ActiveXDll = 2, vbext_pt_ActiveXControl = 3 }
+    public enum vbext_WindowType { vbext_wt_CodeWindow = 0, vbext_wt_Designer = 1, vbext_wt_ToolWindow = 15 }
+
+    public class StandInCollection<T> : IEnumerable where T : class
+    {
+        private readonly Func<T, string> m_nameOf;
+        internal readonly List<T> Items = new List<T>();
+        public StandInCollection(Func<T, string> nameOf) { m_nameOf = nameOf; }
+        public int Count => Items.Count;
+        public T Item(object index) => index is string name ? Items.Find(item => m_nameOf(item) == name) ?? throw new ArgumentException(name) : Items[Convert.ToInt32(index) - 1];
+        public void Remove(T item) => Items.Remove(item);
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+    }
+
+    public class VBE
+    {
+        public VBE()
+        {
+            VBProjects = new VBProjects(this);
+            Events = new Events2();
+        }
+        public VBProjects VBProjects { get; }
+        public Events Events { get; }
+        public Addins Addins { get; } = new Addins();
+        public Windows Windows { get; } = new Windows();
+        public CodePanes CodePanes { get; } = new CodePanes();
+        public Microsoft.Office.Core.CommandBars CommandBars { get; } = new Microsoft.Office.Core.CommandBars();
+        public Window MainWindow { get; } = new Window("Microsoft Visual Basic", vbext_WindowType.vbext_wt_ToolWindow);
+        public Window ActiveWindow { get; set; }
+        public CodePane ActiveCodePane { get; set; }
+        public VBProject ActiveVBProject { get; set; }
+        public VBComponent SelectedVBComponent { get; set; }
+    }
+
+    public class AddIn
+    {
+        public object Object { get; set; }
+    }
+
+    public class Addins : StandInCollection<AddIn>
+    {
+        public Addins() : base(addIn => null) { }
+    }
+
+    public class VBNewProjects : StandInCollection<VBProject>
+    {
+        public VBNewProjects() : base(project => project.Name) { }
+    }
+
+    public class VBProjects : StandInCollection<VBProject>
+    {
+        private readonly VBE m_vbe;
+        private string m_fileName = "";
+        public VBProjects(VBE vbe) : base(project => project.Name) { m_vbe = vbe; }
+        public string FileName() => m_fileName;
+        public VBProject Add(vbext_ProjectType type, bool exclusive = false)
+        {
+            if (exclusive) Items.Clear();
+            var project = new VBProject(m_vbe) { Name = "Project" + (Count + 1), Type = type };
+            Items.Add(project);
+            m_vbe.ActiveVBProject = project;
+            ((Events)m_vbe.Events).VBProjectsEvents.RaiseItemAdded(project);
+            return project;
+        }
+        public VBNewProjects AddFromFile(string fileName, bool exclusive = false)
+        {
+            var newProjects = new VBNewProjects();
+            var project = Add(vbext_ProjectType.vbext_pt_StandardExe, exclusive);
+            project.Name = Path.GetFileNameWithoutExtension(fileName);
+            project.SetFileName(fileName);
+            newProjects.Items.Add(project);
+            return newProjects;
+        }
+        public new void Remove(VBProject project)
+        {
+            base.Remove(project);
+            ((Events)m_vbe.Events).VBProjectsEvents.RaiseItemRemoved(project);
+        }
+        public void SaveAs(string fileName) => m_fileName = fileName;
+    }
+
+    public class VBProject
+    {
+        private readonly Dictionary<string, string> m_properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public VBProject(VBE vbe)
+        {
+            VBE = vbe;
+            VBComponents = new VBComponents(this);
+            References = new References(this);
+        }
+        public VBE VBE { get; }
+        public string Name { get; set; }
+        public vbext_ProjectType Type { get; set; }
+        public VBComponents VBComponents { get; }
+        public References References { get; }
+        public string FileName { get; private set; } = "";
+        public string BuildFileName { get; set; } = "";
+        public string CompatibleOleServer { get; set; }
+        public string Description { get; set; } = "";
+        public string HelpFile { get; set; } = "";
+        public int HelpContextID { get; set; }
+        public int StartMode { get; set; }
+        public bool Saved { get; set; } = true;
+        public List<string> ToolboxProgIds { get; } = new List<string>();
+        public void SetFileName(string fileName) => FileName = fileName;
+        public void SetProperty(string section, string name, string value) => m_properties[section + "." + name] = value;
+        public string ReadProperty(string section, string name) => m_properties.TryGetValue(section + "." + name, out var value) ? value : throw new ArgumentException(name);
+        public void AddToolboxProgID(string progId, object fileName) => ToolboxProgIds.Add(progId);
+        public void MakeCompiledFile() => File.WriteAllText(BuildFileName, Name);
+        public void SaveAs(string fileName)
+        {
+            FileName = fileName;
+            Saved = true;
+        }
+    }
+
+    public class VBComponents : StandInCollection<VBComponent>
+    {
+        public VBComponents(VBProject parent) : base(component => component.Name) { Parent = parent; }
+        public VBProject Parent { get; }
+        public VBComponent Add(vbext_ComponentType type)
+        {
+            var component = new VBComponent(this, type, type.ToString().Substring(9) + (Count + 1));
+            Items.Add(component);
+            Parent.Saved = false;
+            return component;
+        }
+        public VBComponent AddFile(string fileName, bool relatedDocument = false)
+        {
+            var component = new VBComponent(this, relatedDocument ? vbext_ComponentType.vbext_ct_RelatedDocument : vbext_ComponentType.vbext_ct_StdModule, Path.GetFileNameWithoutExtension(fileName));
+            component.SaveAs(fileName);
+            Items.Add(component);
+            return component;
+        }
+    }
+
+    public class VBComponent
+    {
+        private readonly List<string> m_fileNames = new List<string>();
+        public VBComponent(VBComponents collection, vbext_ComponentType type, string name)
+        {
+            Collection = collection;
+            Type = type;
+            Name = name;
+            CodeModule = new CodeModule(this);
+            Properties = new Properties();
+            Properties.Set("Name", name);
+            switch (type)
+            {
+                case vbext_ComponentType.vbext_ct_VBForm:
+                case vbext_ComponentType.vbext_ct_VBMDIForm:
+                case vbext_ComponentType.vbext_ct_UserControl:
+                case vbext_ComponentType.vbext_ct_PropPage:
+                case vbext_ComponentType.vbext_ct_DocObject:
+                    Designer = new VBForm(this);
+                    break;
+            }
+        }
+        public VBComponents Collection { get; }
+        public vbext_ComponentType Type { get; }
+        public string Name { get; set; }
+        public CodeModule CodeModule { get; }
+        public Properties Properties { get; }
+        public object Designer { get; }
+        public bool HasOpenDesigner { get; set; }
+        public bool IsDirty { get; set; }
+        public short FileCount => (short)m_fileNames.Count;
+        public string get_FileNames(short index) => m_fileNames[index - 1];
+        public Window DesignerWindow() => Designer == null ? null : new Window(Collection.Parent.Name + " - " + Name + " (Form)", vbext_WindowType.vbext_wt_Designer);
+        public void Reload() => IsDirty = false;
+        public void SaveAs(string fileName)
+        {
+            if (m_fileNames.Count == 0) m_fileNames.Add(fileName); else m_fileNames[0] = fileName;
+            IsDirty = false;
+        }
+    }
+
+    public class CodeModule
+    {
+        public CodeModule(VBComponent parent) { Parent = parent; }
+        public VBComponent Parent { get; }
+        public string Name => Parent.Name;
+        private readonly List<string> m_lines = new List<string>();
+        public int CountOfLines => m_lines.Count;
+        public string get_Lines(int startLine, int count) => string.Join("\r\n", m_lines.GetRange(startLine - 1, count));
+        public Members Members { get; } = new Members();
+        public CodePane CodePane => new CodePane(this);
+        public void AddFromString(string code) => m_lines.AddRange(code.Replace("\r\n", "\n").Split('\n'));
+    }
+
+    public class CodePane
+    {
+        public CodePane(CodeModule codeModule) { CodeModule = codeModule; }
+        public CodeModule CodeModule { get; }
+        public VBE VBE => CodeModule.Parent.Collection.Parent.VBE;
+        public Window Window => new Window(CodeModule.Parent.Collection.Parent.Name + " - " + CodeModule.Name + " (Code)", vbext_WindowType.vbext_wt_CodeWindow);
+        public void Show() => VBE.ActiveCodePane = this;
+    }
+
+    public class CodePanes : StandInCollection<CodePane>
+    {
+        public CodePanes() : base(codePane => codePane.CodeModule.Name) { }
+    }
+
+    public class Member
+    {
+        public string Name { get; set; }
+        public bool Bindable { get; set; }
+        public bool Browsable { get; set; } = true;
+        public string Category { get; set; } = "";
+        public bool DefaultBind { get; set; }
+        public string Description { get; set; } = "";
+        public bool DisplayBind { get; set; }
+        public int HelpContextID { get; set; }
+        public bool Hidden { get; set; }
+        public string PropertyPage { get; set; } = "";
+        public bool RequestEdit { get; set; }
+        public int StandardMethod { get; set; }
+        public bool UIDefault { get; set; }
+    }
+
+    public class Members : StandInCollection<Member>
+    {
+        public Members() : base(member => member.Name) { }
+        public Member Add(string name)
+        {
+            var member = new Member { Name = name };
+            Items.Add(member);
+            return member;
+        }
+    }
+
+    public class Property
+    {
+        public string Name { get; set; }
+        public object Value { get; set; }
+    }
+
+    public class Properties : StandInCollection<Property>
+    {
+        public Properties() : base(property => property.Name) { }
+        public void Set(string name, object value)
+        {
+            var property = Items.Find(item => item.Name == name);
+            if (property == null) Items.Add(property = new Property { Name = name });
+            property.Value = value;
+        }
+    }
+
+    public class Reference
+    {
+        public References Collection { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; } = "";
+        public string FullPath { get; set; }
+        public string Guid { get; set; } = "";
+        public bool IsBroken => !File.Exists(FullPath);
+        public int Major { get; set; } = 1;
+        public int Minor { get; set; }
+        public vbext_RefKind Type { get; set; }
+    }
+
+    public class References : StandInCollection<Reference>
+    {
+        public References(VBProject parent) : base(reference => reference.Name) { Parent = parent; }
+        public VBProject Parent { get; }
+        public Reference AddFromFile(string fileName)
+        {
+            var isProject = string.Equals(Path.GetExtension(fileName), ".vbp", StringComparison.OrdinalIgnoreCase);
+            var reference = new Reference { Collection = this, Name = Path.GetFileNameWithoutExtension(fileName), FullPath = fileName, Type = isProject ? vbext_RefKind.vbext_rk_Project : vbext_RefKind.vbext_rk_TypeLib };
+            Items.Add(reference);
+            return reference;
+        }
+        public Reference AddFromGuid(string guid, int major, int minor)
+        {
+            var reference = new Reference { Collection = this, Name = guid, FullPath = "", Guid = guid, Major = major, Minor = minor, Type = vbext_RefKind.vbext_rk_TypeLib };
+            Items.Add(reference);
+            return reference;
+        }
+    }
+
+    public class VBForm
+    {
+        public VBForm(VBComponent parent) { Parent = parent; }
+        public VBComponent Parent { get; }
+        public VBControls VBControls { get; } = new VBControls();
+        public ContainedVBControls ContainedVBControls => new ContainedVBControls(VBControls, this);
+        public SelectedVBControls SelectedVBControls => new SelectedVBControls(VBControls);
+        public void Paste()
+        {
+            foreach (var control in SelectedVBControls.Clipboard) ContainedVBControls.Add(control.ProgId, null, false);
+        }
+    }
+
+    public class VBControl
+    {
+        internal VBControls AllControls;
+        public string ProgId { get; set; }
+        public object Container { get; set; }
+        public bool InSelection { get; set; }
+        public Properties Properties { get; } = new Properties();
+        public ContainedVBControls ContainedVBControls => new ContainedVBControls(AllControls, this);
+        public void ZOrder(int position)
+        {
+            AllControls.Items.Remove(this);
+            if (position == 0) AllControls.Items.Add(this); else AllControls.Items.Insert(0, this);
+        }
+    }
+
+    public class VBControls : StandInCollection<VBControl>
+    {
+        public VBControls() : base(control => (string)control.Properties.Item("Name").Value) { }
+    }
+
+    public class ContainedVBControls : StandInCollection<VBControl>
+    {
+        private readonly VBControls m_all;
+        private readonly object m_container;
+        public ContainedVBControls(VBControls all, object container) : base(control => (string)control.Properties.Item("Name").Value)
+        {
+            m_all = all;
+            m_container = container;
+            Items.AddRange(all.Items.FindAll(control => control.Container == container));
+        }
+        public VBControl Add(string progId, object relativeVBControl, bool before)
+        {
+            var control = new VBControl { ProgId = progId, Container = m_container, AllControls = m_all };
+            var baseName = progId.Substring(progId.LastIndexOf('.') + 1);
+            var number = 1;
+            while (m_all.Items.Exists(item => (string)item.Properties.Item("Name").Value == baseName + number)) number++;
+            control.Properties.Set("Name", baseName + number);
+            control.Properties.Set("TabIndex", m_all.Count);
+            m_all.Items.Add(control);
+            Items.Add(control);
+            return control;
+        }
+        public new void Remove(VBControl control)
+        {
+            base.Remove(control);
+            m_all.Remove(control);
+        }
+    }
+
+    public class SelectedVBControls : StandInCollection<VBControl>
+    {
+        private readonly VBControls m_all;
+        public SelectedVBControls(VBControls all) : base(control => (string)control.Properties.Item("Name").Value)
+        {
+            m_all = all;
+            Items.AddRange(all.Items.FindAll(control => control.InSelection));
+        }
+        internal static List<VBControl> Clipboard = new List<VBControl>();
+        public void Copy() => Clipboard = new List<VBControl>(Items);
+        public void Cut()
+        {
+            Copy();
+            foreach (var control in Items) m_all.Remove(control);
+        }
+    }
+
+    public class Window
+    {
+        public Window(string caption, vbext_WindowType type)
+        {
+            Caption = caption;
+            Type = type;
+        }
+        public string Caption { get; set; }
+        public vbext_WindowType Type { get; }
+        public bool Visible { get; set; }
+        public void Close() => Visible = false;
+    }
+
+    public class Windows : StandInCollection<Window>
+    {
+        public Windows() : base(window => window.Caption) { }
+        public Window CreateToolWindow(AddIn addInInst, string progId, string caption, string guidPosition, ref object docObj)
+        {
+            var window = new Window(caption, vbext_WindowType.vbext_wt_ToolWindow);
+            docObj = Activator.CreateInstance(System.Type.GetTypeFromProgID(progId));
+            Items.Add(window);
+            return window;
+        }
+    }
+
+    public delegate void VBProjectsEventHandler(VBProject vbProject);
+
+    public class VBProjectsEvents
+    {
+        public event VBProjectsEventHandler ItemAdded;
+        public event VBProjectsEventHandler ItemRemoved;
+        public event VBProjectsEventHandler ItemActivated;
+        public void RaiseItemAdded(VBProject project) => ItemAdded?.Invoke(project);
+        public void RaiseItemRemoved(VBProject project) => ItemRemoved?.Invoke(project);
+        public void RaiseItemActivated(VBProject project) => ItemActivated?.Invoke(project);
+    }
+
+    public delegate void CommandBarEventsClickHandler(object commandBarControl, ref bool handled, ref bool cancelDefault);
+
+    public class CommandBarEvents
+    {
+        public event CommandBarEventsClickHandler Click;
+        public bool RaiseClick(object commandBarControl)
+        {
+            bool handled = false, cancelDefault = false;
+            Click?.Invoke(commandBarControl, ref handled, ref cancelDefault);
+            return cancelDefault;
+        }
+    }
+
+    public delegate void VBControlEventHandler(VBControl vbControl);
+    public delegate void VBControlRenamedEventHandler(VBControl vbControl, string oldName, int oldIndex);
+
+    public class VBControlsEvents
+    {
+        public event VBControlEventHandler ItemAdded;
+        public event VBControlEventHandler ItemRemoved;
+        public event VBControlRenamedEventHandler ItemRenamed;
+    }
+
+    public class SelectedVBControlsEvents
+    {
+        public event VBControlEventHandler ItemAdded;
+        public event VBControlEventHandler ItemRemoved;
+    }
+
+    public class VBComponentsEvents { }
+    public class VBBuildEvents { }
+
+    public class Events
+    {
+        private readonly Dictionary<object, CommandBarEvents> m_commandBarEvents = new Dictionary<object, CommandBarEvents>();
+        public VBProjectsEvents VBProjectsEvents { get; } = new VBProjectsEvents();
+        public CommandBarEvents get_CommandBarEvents(object commandBarControl)
+        {
+            if (!m_commandBarEvents.TryGetValue(commandBarControl, out var events)) m_commandBarEvents[commandBarControl] = events = new CommandBarEvents();
+            return events;
+        }
+        public VBComponentsEvents get_VBComponentsEvents(VBProject vbProject) => new VBComponentsEvents();
+        public VBControlsEvents get_VBControlsEvents(VBProject vbProject, object vbDesigner) => new VBControlsEvents();
+        public SelectedVBControlsEvents get_SelectedVBControlsEvents(VBProject vbProject, object vbDesigner) => new SelectedVBControlsEvents();
+    }
+
+    public class Events2 : Events
+    {
+        public VBBuildEvents VBBuildEvents { get; } = new VBBuildEvents();
+    }
+}
