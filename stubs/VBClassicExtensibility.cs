@@ -87,7 +87,13 @@ namespace VBClassicExtensibility
             base.Remove(project);
             ((Events)m_vbe.Events).VBProjectsEvents.RaiseItemRemoved(project);
         }
-        public void SaveAs(string fileName) => m_fileName = fileName;
+        public void SaveAs(string fileName)
+        {
+            m_fileName = fileName;
+            var lines = new List<string> { "VBGROUP 5.0" };
+            foreach (var project in Items) lines.Add("Project=" + project.FileName);
+            File.WriteAllLines(fileName, lines);
+        }
     }
 
     public class VBProject
@@ -121,6 +127,9 @@ namespace VBClassicExtensibility
         public void SaveAs(string fileName)
         {
             FileName = fileName;
+            var lines = new List<string> { "Type=" + Type, "Name=\"" + Name + "\"" };
+            foreach (var component in VBComponents.Items) lines.Add(component.Type + "=" + component.Name + "; " + (component.FileCount > 0 ? component.get_FileNames(1) : ""));
+            File.WriteAllLines(fileName, lines);
             Saved = true;
         }
     }
@@ -182,6 +191,7 @@ namespace VBClassicExtensibility
         public void SaveAs(string fileName)
         {
             if (m_fileNames.Count == 0) m_fileNames.Add(fileName); else m_fileNames[0] = fileName;
+            File.WriteAllText(fileName, CodeModule.CountOfLines > 0 ? CodeModule.get_Lines(1, CodeModule.CountOfLines) : "");
             IsDirty = false;
         }
     }

@@ -106,11 +106,49 @@ public class HostTests
     }
 
     [Fact]
+    public void AProjectReferenceLeadsToItsSourceProject()
+    {
+        var vbe = CreateVbe();
+        vbe.VBProjects.Item("Inventory").References.AddFromFile("/tmp/Pricing.vbp");
+        var host = Connect(vbe, out _);
+
+        var reference = host.Solution.GetListOfSolutionProjectsToProcess(Languages.All)[0].References.Single();
+
+        Assert.False(reference.IsCompiled);
+        Assert.Equal("Pricing", reference.SourceProject.Name);
+    }
+
+    [Fact]
     public void ColorNamesInHexadecimalFormAreRead()
     {
         var host = Connect(CreateVbe(), out _);
 
         Assert.Equal(255, ((Host)host).GetColorFromName("&H000000FF&").Value);
         Assert.Null(((Host)host).GetColorFromName("Red"));
+    }
+}
+
+public class SolutionTests
+{
+    [Fact]
+    public void CreatedSolutionTakesNewProjectsAndTheirItemsOnDisk()
+    {
+        var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+        System.IO.Directory.CreateDirectory(folder);
+        var vbe = new VBE();
+        var connect = new Connect();
+        Array custom = null;
+        connect.OnConnection(vbe, 0, new AddIn(), ref custom);
+        var solution = (SolutionEx)connect.Host.Solution;
+
+        var solutionFileName = solution.Create(folder, "Shop");
+        var project = (ProjectEx)solution.AddProject("Billing", "Billing.vbp", Languages.VisualBasic6, ProjectKind.ClassLibrary, folder);
+        var item = project.AddProjectItem("modTax", ProjectItemKind.Module, "Modules", "modTax.bas");
+
+        Assert.Equal(System.IO.Path.Combine(folder, "Shop.vbg"), solutionFileName);
+        Assert.Equal(ProjectOutputType.ActiveXDll, project.OutputType);
+        Assert.Equal(System.IO.Path.Combine(folder, "Modules", "modTax.bas"), item.GetFileName(NameWithPath.WithPath));
+        Assert.True(System.IO.File.Exists(item.GetFileName(NameWithPath.WithPath)));
+        Assert.Contains("modTax", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "Billing.vbp")));
     }
 }

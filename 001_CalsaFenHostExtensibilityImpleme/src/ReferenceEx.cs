@@ -141,7 +141,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     // The lookup passes the reference name as a display project name. A
                     // non-critical exception leaves the result null.
-                    retValue = m_host.Solution.GetProjectByName(m_reference.Name, ProjectNameKind.DisplayProjectName);
+                    retValue = m_host.Solution.GetProjectByName(m_reference.Name, ProjectNameKind.Name);
                 }
                 catch (Exception exception)
                 {

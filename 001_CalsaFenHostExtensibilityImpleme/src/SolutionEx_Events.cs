@@ -1,5 +1,5 @@
 /*
- * Hooks the project group's events to the ProjectsEvents* handlers, and unhooks and releases them
+ * Hooks the project group's events to the m_projectsEvents_* handlers, and unhooks and releases them
  * on Cleanup.
  */
 using VBClassicExtensibility;
@@ -27,9 +27,9 @@ namespace CalsaFen.HostExtensibility.Implementations
             if (m_traceableComObjectProjectsEvents != null)
             {
                 m_projectsEvents = m_traceableComObjectProjectsEvents.ComObject;
-                m_projectsEvents.ItemAdded += ProjectsEventsItemAdded;
-                m_projectsEvents.ItemRemoved += ProjectsEventsItemRemoved;
-                m_projectsEvents.ItemActivated += ProjectsEventsItemActivated;
+                m_projectsEvents.ItemAdded += m_projectsEvents_ItemAdded;
+                m_projectsEvents.ItemRemoved += m_projectsEvents_ItemRemoved;
+                m_projectsEvents.ItemActivated += m_projectsEvents_ItemActivated;
             }
         }
 
@@ -37,9 +37,9 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             if (m_projectsEvents != null)
             {
-                m_projectsEvents.ItemAdded -= ProjectsEventsItemAdded;
-                m_projectsEvents.ItemRemoved -= ProjectsEventsItemRemoved;
-                m_projectsEvents.ItemActivated -= ProjectsEventsItemActivated;
+                m_projectsEvents.ItemAdded -= m_projectsEvents_ItemAdded;
+                m_projectsEvents.ItemRemoved -= m_projectsEvents_ItemRemoved;
+                m_projectsEvents.ItemActivated -= m_projectsEvents_ItemActivated;
                 m_projectsEvents = null;
                 m_traceableComObjectProjectsEvents.Release();
                 m_traceableComObjectProjectsEvents = null;
