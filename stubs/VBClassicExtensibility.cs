@@ -39,7 +39,12 @@ namespace VBClassicExtensibility
         public Window MainWindow { get; } = new Window("Microsoft Visual Basic", vbext_WindowType.vbext_wt_ToolWindow);
         public Window ActiveWindow { get; set; }
         public CodePane ActiveCodePane { get; set; }
-        public VBProject ActiveVBProject { get; set; }
+        private VBProject m_activeVBProject;
+        public VBProject ActiveVBProject
+        {
+            get => m_activeVBProject;
+            set { m_activeVBProject = value; Events.VBProjectsEvents.RaiseItemActivated(value); }
+        }
         public VBComponent SelectedVBComponent { get; set; }
     }
 
@@ -66,26 +71,44 @@ namespace VBClassicExtensibility
         public string FileName() => m_fileName;
         public VBProject Add(vbext_ProjectType type, bool exclusive = false)
         {
-            if (exclusive) Items.Clear();
-            var project = new VBProject(m_vbe) { Name = "Project" + (Count + 1), Type = type };
+            if (exclusive) Clear();
+            return Added(new VBProject(m_vbe) { Name = "Project" + (Count + 1), Type = type });
+        }
+        private VBProject Added(VBProject project)
+        {
             Items.Add(project);
+            m_vbe.Events.VBProjectsEvents.RaiseItemAdded(project);
             m_vbe.ActiveVBProject = project;
-            ((Events)m_vbe.Events).VBProjectsEvents.RaiseItemAdded(project);
             return project;
         }
+        private void Clear()
+        {
+            while (Count > 0) Remove(Item(1));
+            m_fileName = "";
+        }
+        // A group file (.vbg) lists its project files; a project file (.vbp) is read by VBProject.Load.
         public VBNewProjects AddFromFile(string fileName, bool exclusive = false)
         {
             var newProjects = new VBNewProjects();
-            var project = Add(vbext_ProjectType.vbext_pt_StandardExe, exclusive);
-            project.Name = Path.GetFileNameWithoutExtension(fileName);
-            project.SetFileName(fileName);
-            newProjects.Items.Add(project);
+            if (exclusive) Clear();
+            var lines = File.ReadAllLines(fileName);
+            if (string.Equals(Path.GetExtension(fileName), ".vbg", StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (var line in lines)
+                    if (line.StartsWith("Project=") || line.StartsWith("StartupProject="))
+                        newProjects.Items.AddRange(AddFromFile(Path.Combine(Path.GetDirectoryName(fileName), line.Substring(line.IndexOf('=') + 1))).Items);
+                m_fileName = fileName;
+                return newProjects;
+            }
+            var project = new VBProject(m_vbe);
+            project.Load(fileName, lines);
+            newProjects.Items.Add(Added(project));
             return newProjects;
         }
         public new void Remove(VBProject project)
         {
             base.Remove(project);
-            ((Events)m_vbe.Events).VBProjectsEvents.RaiseItemRemoved(project);
+            m_vbe.Events.VBProjectsEvents.RaiseItemRemoved(project);
         }
         public void SaveAs(string fileName)
         {
@@ -111,7 +134,12 @@ namespace VBClassicExtensibility
         public VBComponents VBComponents { get; }
         public References References { get; }
         public string FileName { get; private set; } = "";
-        public string BuildFileName { get; set; } = "";
+        private string m_buildFileName;
+        public string BuildFileName
+        {
+            get => m_buildFileName ?? Name + (Type == vbext_ProjectType.vbext_pt_StandardExe || Type == vbext_ProjectType.vbext_pt_ActiveXExe ? ".exe" : Type == vbext_ProjectType.vbext_pt_ActiveXDll ? ".dll" : ".ocx");
+            set => m_buildFileName = value;
+        }
         public string CompatibleOleServer { get; set; }
         public string Description { get; set; } = "";
         public string HelpFile { get; set; } = "";
@@ -129,8 +157,39 @@ namespace VBClassicExtensibility
             FileName = fileName;
             var lines = new List<string> { "Type=" + Type, "Name=\"" + Name + "\"" };
             foreach (var component in VBComponents.Items) lines.Add(component.Type + "=" + component.Name + "; " + (component.FileCount > 0 ? component.get_FileNames(1) : ""));
+            foreach (Reference reference in References) lines.Add("Reference=" + (reference.Guid != "" ? reference.Guid + "#" + reference.Major + "#" + reference.Minor : reference.FullPath));
+            string section = null;
+            foreach (var property in m_properties)
+            {
+                var dot = property.Key.IndexOf('.');
+                if (property.Key.Substring(0, dot) != section) lines.Add("[" + (section = property.Key.Substring(0, dot)) + "]");
+                lines.Add(property.Key.Substring(dot + 1) + "=" + property.Value);
+            }
             File.WriteAllLines(fileName, lines);
             Saved = true;
+        }
+        // Reads the lines that SaveAs writes: type, name, components, references and the [section] properties.
+        internal void Load(string fileName, string[] lines)
+        {
+            FileName = fileName;
+            string section = null;
+            foreach (var line in lines)
+            {
+                var equals = line.IndexOf('=');
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                else if (equals < 0) continue;
+                else if (section != null) SetProperty(section, line.Substring(0, equals), line.Substring(equals + 1));
+                else ReadLine(line.Substring(0, equals), line.Substring(equals + 1));
+            }
+        }
+        private void ReadLine(string key, string value)
+        {
+            var parts = value.Split('#');
+            if (key == "Type") Type = (vbext_ProjectType)Enum.Parse(typeof(vbext_ProjectType), value);
+            else if (key == "Name") Name = value.Trim('"');
+            else if (key == "Reference" && parts.Length == 3) References.AddFromGuid(parts[0], int.Parse(parts[1]), int.Parse(parts[2]));
+            else if (key == "Reference") References.AddFromFile(value);
+            else if (Enum.TryParse(key, out vbext_ComponentType type)) VBComponents.Load(type, value.Substring(0, value.IndexOf(';')), value.Substring(value.IndexOf(';') + 2));
         }
     }
 
@@ -144,6 +203,13 @@ namespace VBClassicExtensibility
             Items.Add(component);
             Parent.Saved = false;
             return component;
+        }
+        internal void Load(vbext_ComponentType type, string name, string fileName)
+        {
+            var component = new VBComponent(this, type, name);
+            if (File.Exists(fileName) && new FileInfo(fileName).Length > 0) component.CodeModule.AddFromString(File.ReadAllText(fileName));
+            if (fileName != "") component.SaveAs(fileName);
+            Items.Add(component);
         }
         public VBComponent AddFile(string fileName, bool relatedDocument = false)
         {

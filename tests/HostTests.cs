@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CalsaFen.Adapters;
 using CalsaFen.HostExtensibility.Abstractions;
@@ -10,8 +11,11 @@ using Xunit;
 
 public class HostTests
 {
+    // Two projects saved with a group file in a new folder; Inventory references Pricing.
     private static VBE CreateVbe()
     {
+        var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(folder);
         var vbe = new VBE();
         var application = vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_StandardExe);
         application.Name = "Inventory";
@@ -20,8 +24,14 @@ public class HostTests
         module.Name = "modStock";
         module.CodeModule.AddFromString("Public Sub Restock()\r\nEnd Sub");
         module.CodeModule.Members.Add("Restock").Description = "Fills the shelves";
-        vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_ActiveXDll).Name = "Pricing";
-        vbe.VBProjects.SaveAs(@"/tmp/Shop.vbg");
+        module.SaveAs(Path.Combine(folder, "modStock.bas"));
+        application.SetProperty("Shop", "Owner", "Ann");
+        var library = vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_ActiveXDll);
+        library.Name = "Pricing";
+        library.SaveAs(Path.Combine(folder, "Pricing.vbp"));
+        application.References.AddFromFile(library.FileName);
+        application.SaveAs(Path.Combine(folder, "Inventory.vbp"));
+        vbe.VBProjects.SaveAs(Path.Combine(folder, "Shop.vbg"));
         return vbe;
     }
 
@@ -46,7 +56,7 @@ public class HostTests
         var vbe = CreateVbe();
         var host = Connect(vbe, out var connect);
 
-        Assert.Same(connect, ((Host)host).AddIn.Object);
+        Assert.Same(connect, host.AddIn.Object);
         Assert.Equal("Shop.vbg", host.Solution.Name);
         var projects = host.Solution.GetListOfSolutionProjectsToProcess(Languages.All);
         Assert.Equal(new[] { "Inventory", "Pricing" }, projects.Select(project => project.Name));
@@ -76,17 +86,102 @@ public class HostTests
     }
 
     [Fact]
-    public void RemovingAProjectRaisesProjectRemoved()
+    public void OpeningASavedGroupLoadsItsProjectsAndRaisesSolutionOpened()
+    {
+        var groupFileName = CreateVbe().VBProjects.FileName();
+        var host = Connect(new VBE(), out _);
+        var opened = false;
+        host.Solution.SolutionOpened += (sender, e) => opened = true;
+
+        host.Solution.Open(groupFileName);
+
+        Assert.True(opened && host.Solution.IsOpen());
+        Assert.Equal(groupFileName, host.Solution.GetFileName(NameWithPath.WithPath, UseProjectIfNoSolution.Yes));
+        Assert.Equal(new[] { "Inventory", "Pricing" }, host.Solution.GetTreeOfSolutionProjectsToProcess(Languages.All).Select(project => project.Name));
+        var inventory = host.Solution.GetProjectByName("Inventory", ProjectNameKind.FileNameWithoutExtention);
+        Assert.Equal(new[] { "frmMain", "modStock" }, GetItems(inventory).Select(item => item.Name).OrderBy(name => name));
+        Assert.Equal("Pricing", inventory.References.Single().SourceProject.Name);
+        Assert.Equal("Ann", inventory.ReadProperty("Shop", "Owner"));
+        Assert.Null(host.Solution.GetProjectByName("Billing", ProjectNameKind.Name));
+    }
+
+    [Fact]
+    public void ClosingSavesTheGroupAndRaisesClosingThenClosed()
     {
         var vbe = CreateVbe();
-        var host = (Host)Connect(vbe, out _);
+        var groupFileName = vbe.VBProjects.FileName();
+        File.Delete(groupFileName);
+        var host = Connect(vbe, out _);
+        var raised = new List<string>();
+        host.Solution.SolutionClosing += (sender, e) => raised.Add("closing " + vbe.VBProjects.Count);
+        host.Solution.SolutionClosed += (sender, e) => raised.Add("closed " + vbe.VBProjects.Count);
+
+        host.Solution.Close(true);
+
+        Assert.Equal(new[] { "closing 2", "closed 0" }, raised);
+        Assert.False(host.Solution.IsOpen());
+        Assert.True(File.Exists(groupFileName));
+    }
+
+    [Fact]
+    public void BuildingMakesEachCompiledFileAndRaisesSolutionBuild()
+    {
+        var host = Connect(CreateVbe(), out _);
+        var built = false;
+        host.Solution.SolutionBuild += (sender, e) => built = true;
+
+        host.Solution.BuildProjects();
+
+        Assert.True(built);
+        Assert.All(host.Solution.GetListOfSolutionProjectsToProcess(Languages.All), project => Assert.True(File.Exists(project.OutputFileFullName)));
+    }
+
+    [Fact]
+    public void AFailedBuildRaisesNoSolutionBuild()
+    {
+        var vbe = CreateVbe();
+        vbe.VBProjects.Item("Pricing").BuildFileName = "/nonexistent/Pricing.dll";
+        var host = Connect(vbe, out _);
+        var built = false;
+        host.Solution.SolutionBuild += (sender, e) => built = true;
+
+        Assert.Throws<SolutionBuildOperationException>(() => host.Solution.BuildProjects());
+        Assert.False(built);
+    }
+
+    [Fact]
+    public void TheIdesProjectEventsReachTheSolution()
+    {
+        var vbe = CreateVbe();
+        var host = Connect(vbe, out _);
         host.TestingKind = TestingKind.Automated;
-        string removed = null;
-        ((SolutionEx)host.Solution).ProjectRemoved += (sender, e) => removed = e.Project.Name;
+        var raised = new List<string>();
+        host.Solution.ProjectAdded += (sender, e) => raised.Add("added " + e.Project.Name);
+        host.Solution.ProjectActivated += (sender, e) => raised.Add("activated " + e.Project.Name);
+        host.Solution.ProjectRemoved += (sender, e) => raised.Add("removed " + e.Project.Name);
 
-        vbe.VBProjects.Remove(vbe.VBProjects.Item("Pricing"));
+        vbe.VBProjects.Remove(vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_ActiveXExe));
 
-        Assert.Equal("Pricing", removed);
+        Assert.Equal(new[] { "added Project3", "activated Project3", "removed Project3" }, raised);
+    }
+
+    [Fact]
+    public void AProjectReadsItsFilesOutputAndProperties()
+    {
+        var vbe = CreateVbe();
+        File.AppendAllLines(vbe.VBProjects.Item("Inventory").FileName, new[] { "Title=\"Stock Keeper\"" });
+        var host = Connect(vbe, out _);
+        var inventory = host.Solution.GetProjectByName("Inventory", ProjectNameKind.Name);
+        var pricing = host.Solution.GetProjectByName("Pricing", ProjectNameKind.UniqueName);
+
+        Assert.Equal("Inventory.vbp", inventory.GetFileName(NameWithPath.WithoutPath));
+        Assert.Equal(ProjectOutputType.ApplicationWinformsOrConsoleConsoleDll, inventory.OutputType);
+        Assert.Equal("Inventory.exe", inventory.GetPropertyValue("BuildFileName"));
+        Assert.Null(inventory.GetPropertyValue("Title"));
+        Assert.Equal("Stock Keeper", inventory.ApplicationTitle);
+        Assert.Equal("", inventory.ReadProperty("Shop", "Manager"));
+        Assert.Equal(new[] { "Inventory" }, pricing.GetReferencingProjects(Languages.All).Select(project => project.Name));
+        Assert.Equal(SmallImageIndex.ProjectActiveXDll, pricing.GetImageId(FolderState.Closed, ThemeKind.Light));
     }
 
     [Fact]
@@ -108,9 +203,7 @@ public class HostTests
     [Fact]
     public void AProjectReferenceLeadsToItsSourceProject()
     {
-        var vbe = CreateVbe();
-        vbe.VBProjects.Item("Inventory").References.AddFromFile("/tmp/Pricing.vbp");
-        var host = Connect(vbe, out _);
+        var host = Connect(CreateVbe(), out _);
 
         var reference = host.Solution.GetListOfSolutionProjectsToProcess(Languages.All)[0].References.Single();
 
@@ -123,8 +216,8 @@ public class HostTests
     {
         var host = Connect(CreateVbe(), out _);
 
-        Assert.Equal(255, ((Host)host).GetColorFromName("&H000000FF&").Value);
-        Assert.Null(((Host)host).GetColorFromName("Red"));
+        Assert.Equal(255, host.GetColorFromName("&H000000FF&").Value);
+        Assert.Null(host.GetColorFromName("Red"));
     }
 }
 
@@ -139,14 +232,16 @@ public class SolutionTests
         var connect = new Connect();
         Array custom = null;
         connect.OnConnection(vbe, 0, new AddIn(), ref custom);
-        var solution = (SolutionEx)connect.Host.Solution;
+        var solution = connect.Host.Solution;
 
         var solutionFileName = solution.Create(folder, "Shop");
-        var project = (ProjectEx)solution.AddProject("Billing", "Billing.vbp", Languages.VisualBasic6, ProjectKind.ClassLibrary, folder);
+        var project = solution.AddProject("Billing", "Billing.vbp", Languages.VisualBasic6, ProjectKind.ClassLibrary, folder);
+        var application = solution.AddProject("Till", "Till.vbp", Languages.VisualBasic6, ProjectKind.WindowsApplication, folder);
         var item = project.AddProjectItem("modTax", ProjectItemKind.Module, "Modules", "modTax.bas");
 
         Assert.Equal(System.IO.Path.Combine(folder, "Shop.vbg"), solutionFileName);
         Assert.Equal(ProjectOutputType.ActiveXDll, project.OutputType);
+        Assert.Equal(ProjectOutputType.ApplicationWinformsOrConsoleConsoleDll, application.OutputType);
         Assert.Equal(System.IO.Path.Combine(folder, "Modules", "modTax.bas"), item.GetFileName(NameWithPath.WithPath));
         Assert.True(System.IO.File.Exists(item.GetFileName(NameWithPath.WithPath)));
         Assert.Contains("modTax", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "Billing.vbp")));

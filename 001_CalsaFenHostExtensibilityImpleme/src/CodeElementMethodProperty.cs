@@ -18,7 +18,7 @@ namespace CalsaFen.HostExtensibility.Implementations
     /// <summary>
     /// Methods and properties code element implementation
     /// </summary>
-    internal abstract class CodeElementMethodProperty : CodeElementEx
+    internal abstract class CodeElementMethodProperty : CodeElementEx, ICodeElementMethodProperty
     {
         #region Fields
 

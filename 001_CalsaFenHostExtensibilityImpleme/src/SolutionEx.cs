@@ -252,6 +252,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         public void Open(string solutionFileNameWithPath)
         {
             OpenInternal(solutionFileNameWithPath);
+            SolutionOpened?.Invoke(this, EventArgs.Empty);
         }
 
         public void Close(bool saveFirst)
@@ -259,7 +260,11 @@ namespace CalsaFen.HostExtensibility.Implementations
             var queryCloseSolutionEventArgs = new QueryCloseSolutionEventArgs();
             QueryCloseSolution?.Invoke(this, queryCloseSolutionEventArgs);
             if (!queryCloseSolutionEventArgs.Cancel)
+            {
+                SolutionClosing?.Invoke(this, EventArgs.Empty);
                 CloseInternal(saveFirst);
+                SolutionClosed?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         /// <summary>
