@@ -212,11 +212,77 @@ public class HostTests
     }
 
     [Fact]
+    public void ReferencesAreReadAndFoundByName()
+    {
+        var vbe = CreateVbe();
+        vbe.VBProjects.Item("Inventory").References.AddFromGuid("{00020430-0000-0000-C000-000000000046}", 2, 1);
+        var inventory = Connect(vbe, out _).Solution.GetProjectByName("Inventory", ProjectNameKind.Name);
+
+        var typeLibrary = inventory.GetReferenceByName("{00020430-0000-0000-C000-000000000046}");
+
+        Assert.Equal("ProjectReference TypeLibraryReference", string.Join(" ", inventory.References.Select(reference => reference.Type)));
+        Assert.Equal("Pricing.vbp", inventory.GetReferenceByName("Pricing").GetFileName(NameWithPath.WithoutPath));
+        Assert.True(typeLibrary.IsCompiled && typeLibrary.IsBroken);
+        Assert.Equal("2.1", typeLibrary.Version);
+        Assert.Null(typeLibrary.LoadAssembly());
+        Assert.Null(inventory.GetReferenceByName("stdole"));
+    }
+
+    [Fact]
+    public void ReferencesAreAddedAndRemoved()
+    {
+        var vbe = CreateVbe();
+        var host = Connect(vbe, out _);
+        var inventory = host.Solution.GetProjectByName("Inventory", ProjectNameKind.Name);
+
+        inventory.RemoveProjectReferences();
+        inventory.AddCompiledReference("/tmp/Tax.dll");
+        inventory.AddComReference("{F5078F18-C551-11D3-89B9-0000F81FE221}", 6, 0);
+        inventory.AddProjectReference(host.Solution.GetProjectByName("Pricing", ProjectNameKind.Name));
+        inventory.AddToolBoxComponent("MSComctlLib.TreeCtrl.2");
+        inventory.GetReferenceByName("Tax").Remove();
+
+        Assert.Equal(new[] { "{F5078F18-C551-11D3-89B9-0000F81FE221}", "Pricing" }, inventory.References.Select(reference => reference.Name));
+        Assert.Equal("MSComctlLib.TreeCtrl.2", vbe.VBProjects.Item("Inventory").ToolboxProgIds.Single());
+    }
+
+    [Fact]
+    public void IntrinsicTypeNamesGiveTheirTypes()
+    {
+        var host = Connect(CreateVbe(), out _);
+
+        var integer = host.GetTypeFromFullName("Integer");
+
+        Assert.Equal(TypeCode.Int16, integer.TypeCode);
+        Assert.Equal(TypeKind.TypeKindPrimitive, integer.Kind);
+        Assert.False(integer.IsComponent(ExcludeNotDraggableFromToolBox.No));
+        Assert.Equal(TypeKind.TypeKindClass, host.GetTypeFromFullName("Object").Kind);
+        Assert.Null(host.GetTypeFromFullName("Pricing.Ledger"));
+    }
+
+    [Fact]
+    public void AnActiveXReferenceLoadsItsControlsLibraryOrNothing()
+    {
+        var vbe = CreateVbe();
+        var folder = Path.GetDirectoryName(vbe.VBProjects.FileName());
+        File.WriteAllText(Path.Combine(folder, "Grid.ocx"), "");
+        vbe.VBProjects.Item("Inventory").References.AddFromFile(Path.Combine(folder, "Grid.oca"));
+        var host = Connect(vbe, out _);
+
+        var assembly = host.Solution.GetProjectByName("Inventory", ProjectNameKind.Name).GetReferenceByName("Grid").LoadAssembly();
+
+        Assert.Equal(Path.Combine(folder, "Grid.ocx"), assembly.Location);
+        Assert.Empty(assembly.GetTypes(AssemblyTypeKind.All));
+        Assert.Single(host.GetAssemblies(AssemblyKind.ProjectorAssemblyCreatableClassic));
+    }
+
+    [Fact]
     public void ColorNamesInHexadecimalFormAreRead()
     {
         var host = Connect(CreateVbe(), out _);
 
         Assert.Equal(255, host.GetColorFromName("&H000000FF&").Value);
+        Assert.Equal(System.Drawing.SystemColors.Control, host.GetColorFromName("&H8000000F&").Color);
         Assert.Null(host.GetColorFromName("Red"));
     }
 }

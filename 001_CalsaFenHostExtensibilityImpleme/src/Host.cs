@@ -23,6 +23,7 @@ namespace CalsaFen.HostExtensibility.Implementations
     {
         private readonly IOperatingSystem m_operatingSystem;
         private readonly SolutionEx m_solution;
+        private bool m_gettingAssemblies;
 
         public Host(IOperatingSystem operatingSystem, VBE vbe, AddIn addIn)
         {
@@ -68,12 +69,27 @@ namespace CalsaFen.HostExtensibility.Implementations
             return objectEnumValue is string text ? (object)int.Parse(text, CultureInfo.InvariantCulture) : Convert.ToInt32(objectEnumValue, CultureInfo.InvariantCulture);
         }
 
+        private static readonly KnownColor[] s_systemColors =
+        {
+            KnownColor.ScrollBar, KnownColor.Desktop, KnownColor.ActiveCaption, KnownColor.InactiveCaption, KnownColor.Menu, KnownColor.Window,
+            KnownColor.WindowFrame, KnownColor.MenuText, KnownColor.WindowText, KnownColor.ActiveCaptionText, KnownColor.ActiveBorder,
+            KnownColor.InactiveBorder, KnownColor.AppWorkspace, KnownColor.Highlight, KnownColor.HighlightText, KnownColor.Control,
+            KnownColor.ControlDark, KnownColor.GrayText, KnownColor.ControlText, KnownColor.InactiveCaptionText, KnownColor.ControlLightLight,
+            KnownColor.ControlDarkDark, KnownColor.ControlLight, KnownColor.InfoText, KnownColor.Info
+        };
+
         public IColor GetColorFromName(string colorName)
         {
-            // Colors are written as "&H00BBGGRR&".
+            // Colors are written as "&H00BBGGRR&"; a set high bit makes the low byte the index of a
+            // system color, so "&H8000000F&" is the button face.
             if (colorName != null && colorName.StartsWith("&H", StringComparison.OrdinalIgnoreCase) && colorName.EndsWith("&", StringComparison.Ordinal)
                 && int.TryParse(colorName.Substring(2, colorName.Length - 3), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value))
-                return new ColorEx(value);
+            {
+                if (value >= 0)
+                    return new ColorEx(value);
+                if ((value & 0x7FFFFFFF) < s_systemColors.Length)
+                    return new ColorEx((uint)value, colorName, Color.FromKnownColor(s_systemColors[value & 0x7FFFFFFF]));
+            }
             return null;
         }
 
@@ -113,17 +129,28 @@ namespace CalsaFen.HostExtensibility.Implementations
         public List<IAssembly> GetAssemblies(AssemblyKind assemblyKind)
         {
             var assemblies = new List<IAssembly>();
-            var fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var project in Solution.GetListOfSolutionProjectsToProcess(Languages.All))
+            // The file name of a .oca reference asks for the assemblies again; that inner call gets none.
+            if (m_gettingAssemblies)
+                return assemblies;
+            m_gettingAssemblies = true;
+            try
             {
-                foreach (var reference in project.References)
+                var fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var project in Solution.GetListOfSolutionProjectsToProcess(Languages.All))
                 {
-                    if (!reference.IsCompiled || !fileNames.Add(reference.GetFileName(NameWithPath.WithPath)))
-                        continue;
-                    var assembly = reference.LoadAssembly();
-                    if (assembly != null)
-                        assemblies.Add(assembly);
+                    foreach (var reference in project.References)
+                    {
+                        if (!reference.IsCompiled || !fileNames.Add(reference.GetFileName(NameWithPath.WithPath)))
+                            continue;
+                        var assembly = reference.LoadAssembly();
+                        if (assembly != null)
+                            assemblies.Add(assembly);
+                    }
                 }
+            }
+            finally
+            {
+                m_gettingAssemblies = false;
             }
             return assemblies;
         }
