@@ -17,7 +17,6 @@ internal static class Program
         var module = application.VBComponents.Add(vbext_ComponentType.vbext_ct_StdModule);
         module.Name = "modStock";
         module.CodeModule.AddFromString("Public Sub Restock()\r\nEnd Sub");
-        module.CodeModule.Members.Add("Restock");
         var library = vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_ActiveXDll);
         library.Name = "Pricing";
         library.VBComponents.Add(vbext_ComponentType.vbext_ct_ClassModule).Name = "PriceList";

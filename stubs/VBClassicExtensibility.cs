@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace VBClassicExtensibility
 {
@@ -204,19 +205,21 @@ namespace VBClassicExtensibility
             Parent.Saved = false;
             return component;
         }
-        internal void Load(vbext_ComponentType type, string name, string fileName)
+        internal VBComponent Load(vbext_ComponentType type, string name, string fileName)
         {
             var component = new VBComponent(this, type, name);
             if (File.Exists(fileName) && new FileInfo(fileName).Length > 0) component.CodeModule.AddFromString(File.ReadAllText(fileName));
             if (fileName != "") component.SaveAs(fileName);
             Items.Add(component);
+            return component;
         }
+        // The file's extension gives the component's type; its text is the component's code.
         public VBComponent AddFile(string fileName, bool relatedDocument = false)
         {
-            var component = new VBComponent(this, relatedDocument ? vbext_ComponentType.vbext_ct_RelatedDocument : vbext_ComponentType.vbext_ct_StdModule, Path.GetFileNameWithoutExtension(fileName));
-            component.SaveAs(fileName);
-            Items.Add(component);
-            return component;
+            var extension = Path.GetExtension(fileName).ToLowerInvariant();
+            var type = relatedDocument ? vbext_ComponentType.vbext_ct_RelatedDocument : extension == ".cls" ? vbext_ComponentType.vbext_ct_ClassModule : extension == ".frm" ? vbext_ComponentType.vbext_ct_VBForm : extension == ".ctl" ? vbext_ComponentType.vbext_ct_UserControl : vbext_ComponentType.vbext_ct_StdModule;
+            Parent.Saved = false;
+            return Load(type, Path.GetFileNameWithoutExtension(fileName), fileName);
         }
     }
 
@@ -227,7 +230,6 @@ namespace VBClassicExtensibility
         {
             Collection = collection;
             Type = type;
-            Name = name;
             CodeModule = new CodeModule(this);
             Properties = new Properties();
             Properties.Set("Name", name);
@@ -244,7 +246,7 @@ namespace VBClassicExtensibility
         }
         public VBComponents Collection { get; }
         public vbext_ComponentType Type { get; }
-        public string Name { get; set; }
+        public string Name { get => (string)Properties.Item("Name").Value; set => Properties.Set("Name", value); }
         public CodeModule CodeModule { get; }
         public Properties Properties { get; }
         public object Designer { get; }
@@ -270,8 +272,26 @@ namespace VBClassicExtensibility
         private readonly List<string> m_lines = new List<string>();
         public int CountOfLines => m_lines.Count;
         public string get_Lines(int startLine, int count) => string.Join("\r\n", m_lines.GetRange(startLine - 1, count));
-        public Members Members { get; } = new Members();
-        public CodePane CodePane => new CodePane(this);
+        private readonly Members m_members = new Members();
+        // The procedures that the code lines declare, each keeping the attributes set on it before.
+        public Members Members
+        {
+            get
+            {
+                var declared = new List<Member>();
+                foreach (var line in m_lines)
+                {
+                    var match = Regex.Match(line, @"^\s*(?:(?:Public|Private|Friend|Static)\s+)*(?:Sub|Function|Property\s+(?:Get|Let|Set))\s+(\w+)", RegexOptions.IgnoreCase);
+                    if (match.Success && !declared.Exists(member => member.Name == match.Groups[1].Value))
+                        declared.Add(m_members.Items.Find(member => member.Name == match.Groups[1].Value) ?? new Member { Name = match.Groups[1].Value });
+                }
+                m_members.Items.Clear();
+                m_members.Items.AddRange(declared);
+                return m_members;
+            }
+        }
+        private CodePane m_codePane;
+        public CodePane CodePane => m_codePane ?? (m_codePane = new CodePane(this));
         public void AddFromString(string code) => m_lines.AddRange(code.Replace("\r\n", "\n").Split('\n'));
     }
 
@@ -281,7 +301,11 @@ namespace VBClassicExtensibility
         public CodeModule CodeModule { get; }
         public VBE VBE => CodeModule.Parent.Collection.Parent.VBE;
         public Window Window => new Window(CodeModule.Parent.Collection.Parent.Name + " - " + CodeModule.Name + " (Code)", vbext_WindowType.vbext_wt_CodeWindow);
-        public void Show() => VBE.ActiveCodePane = this;
+        public void Show()
+        {
+            if (!VBE.CodePanes.Items.Contains(this)) VBE.CodePanes.Items.Add(this);
+            VBE.ActiveCodePane = this;
+        }
     }
 
     public class CodePanes : StandInCollection<CodePane>
@@ -309,12 +333,6 @@ namespace VBClassicExtensibility
     public class Members : StandInCollection<Member>
     {
         public Members() : base(member => member.Name) { }
-        public Member Add(string name)
-        {
-            var member = new Member { Name = name };
-            Items.Add(member);
-            return member;
-        }
     }
 
     public class Property

@@ -37,9 +37,9 @@ namespace CalsaFen.HostExtensibility.Abstractions
         string Name { get; }
     }
 
-    public interface ISolution : IDisposable
+    public interface ISolution : ISolutionItem, IDisposable
     {
-        string Name { get; }
+        new string Name { get; }
         event EventHandler<QueryCloseSolutionEventArgs> QueryCloseSolution;
         List<IProject> GetListOfSolutionProjectsToProcess(Languages targetLanguages);
         IProject GetProjectByName(string projectName, ProjectNameKind projectNameKind);
@@ -125,9 +125,9 @@ namespace CalsaFen.HostExtensibility.Abstractions
         string OutputFileFullName { get; set; }
     }
 
-    public interface IProjectItem : IDisposable
+    public interface IProjectItem : ISolutionItem, IDisposable
     {
-        string Name { get; set; }
+        new string Name { get; set; }
         string UniqueName { get; }
         bool IsProjectFolder { get; }
         IProject ContainingProject { get; }

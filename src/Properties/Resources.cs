@@ -17,6 +17,14 @@ namespace CalsaFen.Properties
             { "TextFileUserDocument", "&User Document" },
             { "TextFilePropertyPage", "&Property Page" },
             { "TextFileUserControl", "&User Control" },
+            { "TextFileDesigners", "Designers" },
+            { "TextFileClassModules", "Class Modules" },
+            { "TextFileForms", "Forms" },
+            { "TextFileModules", "Modules" },
+            { "TextFileUserDocuments", "User Documents" },
+            { "TextFilePropertyPages", "Property Pages" },
+            { "TextFileUserControls", "User Controls" },
+            { "TextFileVbaDocuments", "Documents" },
         };
 
         internal static string GetString(string name) => s_strings.TryGetValue(name, out var text) ? text : name;
