@@ -337,17 +337,29 @@ namespace VBClassicExtensibility
 
     public class Property
     {
+        internal Properties Collection;
+        private object m_value;
         public string Name { get; set; }
-        public object Value { get; set; }
+        public object Value
+        {
+            get => m_value;
+            set
+            {
+                var oldValue = m_value;
+                m_value = value;
+                Collection.Changed?.Invoke(Name, oldValue);
+            }
+        }
     }
 
     public class Properties : StandInCollection<Property>
     {
+        internal Action<string, object> Changed;
         public Properties() : base(property => property.Name) { }
         public void Set(string name, object value)
         {
             var property = Items.Find(item => item.Name == name);
-            if (property == null) Items.Add(property = new Property { Name = name });
+            if (property == null) Items.Add(property = new Property { Name = name, Collection = this });
             property.Value = value;
         }
     }
@@ -384,25 +396,50 @@ namespace VBClassicExtensibility
         }
     }
 
+    // A form's designer. Its controls carry the properties that the IDE gives a new control, and
+    // their changes are reported through the designer's control and selection events.
     public class VBForm
     {
-        public VBForm(VBComponent parent) { Parent = parent; }
+        public VBForm(VBComponent parent)
+        {
+            Parent = parent;
+            VBControls = new VBControls(this);
+        }
         public VBComponent Parent { get; }
-        public VBControls VBControls { get; } = new VBControls();
+        public VBControls VBControls { get; }
         public ContainedVBControls ContainedVBControls => new ContainedVBControls(VBControls, this);
         public SelectedVBControls SelectedVBControls => new SelectedVBControls(VBControls);
+        internal Events Events => Parent.Collection.Parent.VBE.Events;
         public void Paste()
         {
-            foreach (var control in SelectedVBControls.Clipboard) ContainedVBControls.Add(control.ProgId, null, false);
+            foreach (var control in SelectedVBControls.Items) control.InSelection = false;
+            foreach (var control in SelectedVBControls.Clipboard) ContainedVBControls.Add(control.ProgId, null, false).InSelection = true;
         }
     }
 
     public class VBControl
     {
         internal VBControls AllControls;
+        private bool m_inSelection;
+        public VBControl()
+        {
+            Properties.Changed = (name, oldValue) =>
+            {
+                if (name == "Name" && oldValue != null && AllControls != null) AllControls.Form.Events.ControlsEvents(AllControls.Form, events => events.RaiseItemRenamed(this, (string)oldValue, (int)Properties.Item("Index").Value));
+            };
+        }
         public string ProgId { get; set; }
         public object Container { get; set; }
-        public bool InSelection { get; set; }
+        public bool InSelection
+        {
+            get => m_inSelection;
+            set
+            {
+                if (m_inSelection == value) return;
+                m_inSelection = value;
+                AllControls.Form.Events.SelectedControlsEvents(AllControls.Form, events => events.Raise(this, value));
+            }
+        }
         public Properties Properties { get; } = new Properties();
         public ContainedVBControls ContainedVBControls => new ContainedVBControls(AllControls, this);
         public void ZOrder(int position)
@@ -414,11 +451,22 @@ namespace VBClassicExtensibility
 
     public class VBControls : StandInCollection<VBControl>
     {
-        public VBControls() : base(control => (string)control.Properties.Item("Name").Value) { }
+        public VBControls(VBForm form) : base(control => (string)control.Properties.Item("Name").Value) { Form = form; }
+        internal VBForm Form { get; }
+        public new void Remove(VBControl control) => Delete(control);
+        // Removes a control with the controls it contains.
+        internal void Delete(VBControl control)
+        {
+            foreach (var child in Items.FindAll(item => item.Container == control)) Delete(child);
+            control.InSelection = false;
+            Items.Remove(control);
+            Form.Events.ControlsEvents(Form, events => events.RaiseItemRemoved(control));
+        }
     }
 
     public class ContainedVBControls : StandInCollection<VBControl>
     {
+        private static readonly Dictionary<string, string> s_namePrefixes = new Dictionary<string, string> { { "CommandButton", "Command" }, { "TextBox", "Text" }, { "CheckBox", "Check" }, { "OptionButton", "Option" }, { "ComboBox", "Combo" }, { "ListBox", "List" }, { "PictureBox", "Picture" } };
         private readonly VBControls m_all;
         private readonly object m_container;
         public ContainedVBControls(VBControls all, object container) : base(control => (string)control.Properties.Item("Name").Value)
@@ -430,19 +478,33 @@ namespace VBClassicExtensibility
         public VBControl Add(string progId, object relativeVBControl, bool before)
         {
             var control = new VBControl { ProgId = progId, Container = m_container, AllControls = m_all };
-            var baseName = progId.Substring(progId.LastIndexOf('.') + 1);
+            var typeName = progId.Substring(progId.LastIndexOf('.') + 1);
+            var baseName = s_namePrefixes.TryGetValue(typeName, out var prefix) ? prefix : typeName;
             var number = 1;
             while (m_all.Items.Exists(item => (string)item.Properties.Item("Name").Value == baseName + number)) number++;
             control.Properties.Set("Name", baseName + number);
+            control.Properties.Set("Index", -1);
             control.Properties.Set("TabIndex", m_all.Count);
+            control.Properties.Set("Left", 120);
+            control.Properties.Set("Top", 120 + 600 * Count);
+            control.Properties.Set("Width", 1215);
+            control.Properties.Set("Height", 495);
+            control.Properties.Set("Tag", "");
+            control.Properties.Set(typeName == "TextBox" || typeName == "ComboBox" ? "Text" : "Caption", baseName + number);
+            if (typeName == "CommandButton")
+            {
+                control.Properties.Set("Default", false);
+                control.Properties.Set("Cancel", false);
+            }
             m_all.Items.Add(control);
             Items.Add(control);
+            m_all.Form.Events.ControlsEvents(m_all.Form, events => events.RaiseItemAdded(control));
             return control;
         }
         public new void Remove(VBControl control)
         {
             base.Remove(control);
-            m_all.Remove(control);
+            m_all.Delete(control);
         }
     }
 
@@ -454,12 +516,14 @@ namespace VBClassicExtensibility
             m_all = all;
             Items.AddRange(all.Items.FindAll(control => control.InSelection));
         }
+        // Unlike the other collections, the selection counts from 0.
+        public new VBControl Item(object index) => index is string ? base.Item(index) : Items[Convert.ToInt32(index)];
         internal static List<VBControl> Clipboard = new List<VBControl>();
         public void Copy() => Clipboard = new List<VBControl>(Items);
         public void Cut()
         {
             Copy();
-            foreach (var control in Items) m_all.Remove(control);
+            foreach (var control in Items) m_all.Delete(control);
         }
     }
 
@@ -521,16 +585,30 @@ namespace VBClassicExtensibility
         public event VBControlEventHandler ItemAdded;
         public event VBControlEventHandler ItemRemoved;
         public event VBControlRenamedEventHandler ItemRenamed;
+        internal void RaiseItemAdded(VBControl control) => ItemAdded?.Invoke(control);
+        internal void RaiseItemRemoved(VBControl control) => ItemRemoved?.Invoke(control);
+        internal void RaiseItemRenamed(VBControl control, string oldName, int oldIndex) => ItemRenamed?.Invoke(control, oldName, oldIndex);
     }
 
     public class SelectedVBControlsEvents
     {
         public event VBControlEventHandler ItemAdded;
         public event VBControlEventHandler ItemRemoved;
+        internal void Raise(VBControl control, bool added) => (added ? ItemAdded : ItemRemoved)?.Invoke(control);
     }
 
     public class VBComponentsEvents { }
-    public class VBBuildEvents { }
+    public delegate void VBBuildEventHandler();
+
+    public class VBBuildEvents
+    {
+        public event VBBuildEventHandler EnterDesignMode;
+        public event VBBuildEventHandler EnterRunMode;
+        public event VBBuildEventHandler EnterBreakMode;
+        public void RaiseEnterDesignMode() => EnterDesignMode?.Invoke();
+        public void RaiseEnterRunMode() => EnterRunMode?.Invoke();
+        public void RaiseEnterBreakMode() => EnterBreakMode?.Invoke();
+    }
 
     public class Events
     {
@@ -542,8 +620,23 @@ namespace VBClassicExtensibility
             return events;
         }
         public VBComponentsEvents get_VBComponentsEvents(VBProject vbProject) => new VBComponentsEvents();
-        public VBControlsEvents get_VBControlsEvents(VBProject vbProject, object vbDesigner) => new VBControlsEvents();
-        public SelectedVBControlsEvents get_SelectedVBControlsEvents(VBProject vbProject, object vbDesigner) => new SelectedVBControlsEvents();
+        // One source per designer; a null designer gives the source of every designer.
+        private readonly Dictionary<object, VBControlsEvents> m_controlsEvents = new Dictionary<object, VBControlsEvents>();
+        private readonly Dictionary<object, SelectedVBControlsEvents> m_selectedControlsEvents = new Dictionary<object, SelectedVBControlsEvents>();
+        public VBControlsEvents get_VBControlsEvents(VBProject vbProject, object vbDesigner) => Source(m_controlsEvents, vbDesigner ?? this);
+        public SelectedVBControlsEvents get_SelectedVBControlsEvents(VBProject vbProject, object vbDesigner) => Source(m_selectedControlsEvents, vbDesigner ?? this);
+        private static T Source<T>(Dictionary<object, T> sources, object key) where T : new()
+        {
+            if (!sources.TryGetValue(key, out var source)) sources[key] = source = new T();
+            return source;
+        }
+        internal void ControlsEvents(VBForm designer, Action<VBControlsEvents> raise) => Raise(m_controlsEvents, designer, raise);
+        internal void SelectedControlsEvents(VBForm designer, Action<SelectedVBControlsEvents> raise) => Raise(m_selectedControlsEvents, designer, raise);
+        private void Raise<T>(Dictionary<object, T> sources, VBForm designer, Action<T> raise)
+        {
+            if (sources.TryGetValue(designer, out var source)) raise(source);
+            if (sources.TryGetValue(this, out source)) raise(source);
+        }
     }
 
     public class Events2 : Events

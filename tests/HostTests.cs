@@ -375,6 +375,127 @@ public class HostTests
         Assert.Single(host.GetAssemblies(AssemblyKind.ProjectorAssemblyCreatableClassic));
     }
 
+    // frmMain's designer: Frame1 holds Command1 and Command2; Text1 and Label1 sit on the form.
+    private static IDesignerHost OpenDesigner(out VBE vbe)
+    {
+        vbe = CreateVbe();
+        var form = (VBForm)vbe.VBProjects.Item("Inventory").VBComponents.Item("frmMain").Designer;
+        var frame = form.ContainedVBControls.Add("VB.Frame", null, false);
+        frame.ContainedVBControls.Add("VB.CommandButton", null, false);
+        frame.ContainedVBControls.Add("VB.CommandButton", null, false);
+        form.ContainedVBControls.Add("VB.TextBox", null, false);
+        form.ContainedVBControls.Add("VB.Label", null, false);
+        var host = Connect(vbe, out _);
+        return host.GetDesignerHost(host.Solution.GetProjectByName("Inventory", ProjectNameKind.Name).GetProjectItemByName("frmMain"), WithEventCapturing.Yes);
+    }
+
+    private static string Names(IEnumerable<IComponent> components) => string.Join(" ", components.Select(component => component.Name));
+
+    [Fact]
+    public void AFormHasADesignerWhoseRootIsRebuiltWhenTheIdeChangesMode()
+    {
+        var designer = OpenDesigner(out var vbe);
+        var root = designer.RootComponent;
+        Assert.Equal("frmMain", root.Name);
+        Assert.True(root.IsForm() && root.IsRootComponent());
+
+        ((Events2)vbe.Events).VBBuildEvents.RaiseEnterRunMode();
+
+        Assert.NotSame(root, designer.RootComponent);
+        Assert.Equal("frmMain", designer.ProjectItem.Name);
+        Assert.Null(Connect(vbe, out _).GetDesignerHost(designer.ProjectItem.ContainingProject.GetProjectItemByName("modStock"), WithEventCapturing.No));
+    }
+
+    [Fact]
+    public void ComponentsAreListedInTabOrderWithinTheirContainers()
+    {
+        var designer = OpenDesigner(out _);
+
+        var controls = designer.GetComponents(ComponentViewKind.List, ComponentsToInclude.Controls, ExcludeComponentsOptions.RootComponent, ControlSortOrder.SortByActualTabIndex);
+
+        Assert.Equal("Frame1 Command1 Command2 Text1 Label1", Names(controls));
+        Assert.Equal("Frame1", controls[1].Parent.Name);
+        Assert.Equal("Command1 Command2", Names(controls[0].GetChildrenControls(ExcludeComponentsOptions.None, ControlSortOrder.SortByActualTabIndex, Recursive.No)));
+        Assert.Equal("Command2", controls[0].GetNextComponent(controls[1]).Name);
+    }
+
+    [Fact]
+    public void SelectingComponentsRaisesSelectionChanged()
+    {
+        var designer = OpenDesigner(out _);
+        var changes = 0;
+        designer.SelectionChanged += (sender, e) => changes++;
+
+        designer.SelectComponents(new List<string> { "Command1", "Text1" });
+        var selected = Names(designer.SelectedComponents);
+
+        Assert.Equal("Command1 Text1", selected);
+        Assert.Equal(2, changes);
+        Assert.Null(designer.SelectComponent("Command9"));
+        Assert.Equal("frmMain", Names(designer.SelectedComponents));
+    }
+
+    [Fact]
+    public void CreatedAndDestroyedComponentsAreReported()
+    {
+        var designer = OpenDesigner(out _);
+        var raised = new List<string>();
+        designer.NewComponentAdded += (sender, e) => raised.Add("added " + e.Component.Name);
+        designer.ComponentRenamed += (sender, e) => raised.Add("renamed " + e.OldName);
+        designer.ComponentRemoved += (sender, e) => raised.Add("removed");
+
+        var paid = designer.CreateComponent("VB.CheckBox", "chkPaid", "Frame1");
+        designer.DestroyComponent(designer.SelectComponent("Label1"));
+
+        Assert.Equal("Frame1", paid.Parent.Name);
+        Assert.Equal(new[] { "added Check1", "renamed Check1", "removed" }, raised);
+        Assert.Equal("Frame1 Command1 Command2 chkPaid Text1", Names(designer.RootComponent.GetChildrenControls(ExcludeComponentsOptions.None, ControlSortOrder.SortByActualTabIndex, Recursive.Yes)));
+    }
+
+    [Fact]
+    public void SelectedComponentsAreCopiedCutAndPasted()
+    {
+        var designer = OpenDesigner(out _);
+
+        designer.SelectComponent("Text1");
+        designer.CopySelectedComponents();
+        designer.Paste();
+        designer.SelectComponent("Label1");
+        designer.CutSelectedComponents();
+
+        Assert.Equal("Frame1 Command1 Command2 Text1 Text2", Names(designer.RootComponent.GetChildrenControls(ExcludeComponentsOptions.None, ControlSortOrder.SortByActualTabIndex, Recursive.Yes)));
+    }
+
+    [Fact]
+    public void EventHandlersAreFoundInTheFormsCode()
+    {
+        var designer = OpenDesigner(out _);
+
+        var handlers = designer.GetEventHandlers("Form", designer.RootComponent);
+
+        Assert.Equal("Form_Load", handlers["Load"]);
+        Assert.Empty(designer.GetEventHandlers("Command1", null));
+        Assert.Null(designer.CreateTransaction("Rename"));
+    }
+
+    [Fact]
+    public void AComponentReadsAndChangesItsProperties()
+    {
+        var designer = OpenDesigner(out _);
+        var button = designer.SelectComponent("Command1");
+
+        button.SetPropertyValue("Caption", "&Restock", null);
+        button.Name = "cmdRestock";
+        button.Left = 240;
+
+        Assert.Equal("R", button.AccessKey);
+        Assert.Equal("cmdRestock", designer.SelectedComponents.Single().Name);
+        Assert.Equal(240 + 1215, button.Right);
+        Assert.True(button.IsButton() && !button.IsTextBox() && !button.IsComponentArray());
+        Assert.Equal("VB.CommandButton", button.TypeFullName);
+        Assert.NotNull(button.GetImage(ThemeKind.Light));
+    }
+
     [Fact]
     public void ColorNamesInHexadecimalFormAreRead()
     {

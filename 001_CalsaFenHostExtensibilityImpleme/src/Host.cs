@@ -24,6 +24,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         private readonly IOperatingSystem m_operatingSystem;
         private readonly SolutionEx m_solution;
         private bool m_gettingAssemblies;
+        private TraceableComObject<VBBuildEvents> m_traceableBuildEvents;
 
         public Host(IOperatingSystem operatingSystem, VBE vbe, AddIn addIn)
         {
@@ -33,6 +34,45 @@ namespace CalsaFen.HostExtensibility.Implementations
             ComService = new ComService();
             m_solution = new SolutionEx(operatingSystem, this);
             m_solution.SetEvents();
+            SetBuildEvents();
+        }
+
+        /// <summary>
+        /// Entering design, run or break mode in the IDE raises IdeStateChanged.
+        /// </summary>
+        private void SetBuildEvents()
+        {
+            var traceableEvents = ComService.GetEventsFromVbe(Vbe);
+            if (traceableEvents != null)
+            {
+                try
+                {
+                    m_traceableBuildEvents = ComService.GetBuildEventsFromEvents(traceableEvents.ComObject as Events2);
+                }
+                finally
+                {
+                    traceableEvents.Release();
+                }
+            }
+            if (m_traceableBuildEvents != null)
+            {
+                m_traceableBuildEvents.ComObject.EnterDesignMode += OnIdeStateChanged;
+                m_traceableBuildEvents.ComObject.EnterRunMode += OnIdeStateChanged;
+                m_traceableBuildEvents.ComObject.EnterBreakMode += OnIdeStateChanged;
+            }
+        }
+
+        private void OnIdeStateChanged()
+        {
+            IdeStateChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The designer of an item that has one, such as a form; null for any other item.
+        /// </summary>
+        public IDesignerHost GetDesignerHost(IProjectItem projectItem, WithEventCapturing withEventCapturing)
+        {
+            return projectItem.HasDesigner ? new DesignerHostEx(m_operatingSystem.Registry, this, projectItem, withEventCapturing) : null;
         }
 
         public event EventHandler IdeStateChanged;
@@ -157,6 +197,14 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         public void Dispose()
         {
+            if (m_traceableBuildEvents != null)
+            {
+                m_traceableBuildEvents.ComObject.EnterDesignMode -= OnIdeStateChanged;
+                m_traceableBuildEvents.ComObject.EnterRunMode -= OnIdeStateChanged;
+                m_traceableBuildEvents.ComObject.EnterBreakMode -= OnIdeStateChanged;
+                m_traceableBuildEvents.Release();
+                m_traceableBuildEvents = null;
+            }
             m_solution.Dispose();
             ComService.Cleanup();
         }

@@ -21,6 +21,7 @@ namespace CalsaFen.HostExtensibility.Abstractions
         Image GetSmallImage(SmallImageIndex smallImageIndex);
         IType GetTypeFromFullName(string typeFullName);
         List<IAssembly> GetAssemblies(AssemblyKind assemblyKind);
+        IDesignerHost GetDesignerHost(IProjectItem projectItem, WithEventCapturing withEventCapturing);
         event EventHandler IdeStateChanged;
         VBE Vbe { get; }
         AddIn AddIn { get; }
