@@ -1,5 +1,5 @@
 // Does the IDE's part: builds a VBE stand-in with two projects, connects the add-in and prints what
-// its IHost returns.
+// its IHost returns, with the controls of the form's designer.
 using System;
 using System.Collections.Generic;
 using CalsaFen.Adapters;
@@ -13,7 +13,10 @@ internal static class Program
         var vbe = new VBE();
         var application = vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_StandardExe);
         application.Name = "Inventory";
-        application.VBComponents.Add(vbext_ComponentType.vbext_ct_VBForm).Name = "frmMain";
+        var form = application.VBComponents.Add(vbext_ComponentType.vbext_ct_VBForm);
+        form.Name = "frmMain";
+        ((VBForm)form.Designer).ContainedVBControls.Add("VB.CommandButton", null, false);
+        ((VBForm)form.Designer).ContainedVBControls.Add("VB.TextBox", null, false);
         var module = application.VBComponents.Add(vbext_ComponentType.vbext_ct_StdModule);
         module.Name = "modStock";
         module.CodeModule.AddFromString("Public Sub Restock()\r\nEnd Sub");
@@ -38,6 +41,9 @@ internal static class Program
                 foreach (var codeElement in item.RootCodeElements)
                     foreach (var member in codeElement.GetMembers(MemberOptions.FirstLevel))
                         Console.WriteLine("    Member: " + member.Name);
+                if (item.HasDesigner)
+                    foreach (var component in connect.Host.GetDesignerHost(item, WithEventCapturing.No).GetComponents(ComponentViewKind.List, ComponentsToInclude.Controls, ExcludeComponentsOptions.RootComponent, ControlSortOrder.SortByActualTabIndex))
+                        Console.WriteLine("    Control: " + component.Name);
             }
         }
         connect.OnDisconnection(0, ref custom);
