@@ -364,7 +364,7 @@ public class HostTests
     {
         var vbe = CreateVbe();
         var folder = Path.GetDirectoryName(vbe.VBProjects.FileName());
-        File.WriteAllText(Path.Combine(folder, "Grid.ocx"), "");
+        File.WriteAllText(Path.Combine(folder, "Grid.ocx"), "not a library");
         vbe.VBProjects.Item("Inventory").References.AddFromFile(Path.Combine(folder, "Grid.oca"));
         var host = Connect(vbe, out _);
 
