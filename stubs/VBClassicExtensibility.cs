@@ -148,7 +148,6 @@ namespace VBClassicExtensibility
         public int StartMode { get; set; }
         public bool Saved { get; set; } = true;
         public List<string> ToolboxProgIds { get; } = new List<string>();
-        public void SetFileName(string fileName) => FileName = fileName;
         public void SetProperty(string section, string name, string value) => m_properties[section + "." + name] = value;
         public string ReadProperty(string section, string name) => m_properties.TryGetValue(section + "." + name, out var value) ? value : throw new ArgumentException(name);
         public void AddToolboxProgID(string progId, object fileName) => ToolboxProgIds.Add(progId);
@@ -209,7 +208,7 @@ namespace VBClassicExtensibility
         {
             var component = new VBComponent(this, type, name);
             if (File.Exists(fileName) && new FileInfo(fileName).Length > 0) component.CodeModule.AddFromString(File.ReadAllText(fileName));
-            if (fileName != "") component.SaveAs(fileName);
+            if (fileName != "") component.SetFileName(fileName);
             Items.Add(component);
             return component;
         }
@@ -256,9 +255,13 @@ namespace VBClassicExtensibility
         public string get_FileNames(short index) => m_fileNames[index - 1];
         public Window DesignerWindow() => Designer == null ? null : new Window(Collection.Parent.Name + " - " + Name + " (Form)", vbext_WindowType.vbext_wt_Designer);
         public void Reload() => IsDirty = false;
-        public void SaveAs(string fileName)
+        internal void SetFileName(string fileName)
         {
             if (m_fileNames.Count == 0) m_fileNames.Add(fileName); else m_fileNames[0] = fileName;
+        }
+        public void SaveAs(string fileName)
+        {
+            SetFileName(fileName);
             File.WriteAllText(fileName, CodeModule.CountOfLines > 0 ? CodeModule.get_Lines(1, CodeModule.CountOfLines) : "");
             IsDirty = false;
         }
