@@ -154,6 +154,8 @@ namespace VBClassicExtensibility
         public void MakeCompiledFile() => File.WriteAllText(BuildFileName, Name);
         public void SaveAs(string fileName)
         {
+            // A project that has no file name yet has nowhere to be written and stays unsaved.
+            if (fileName == "") return;
             FileName = fileName;
             var lines = new List<string> { "Type=" + Type, "Name=\"" + Name + "\"" };
             foreach (var component in VBComponents.Items) lines.Add(component.Type + "=" + component.Name + "; " + (component.FileCount > 0 ? component.get_FileNames(1) : ""));
@@ -207,18 +209,20 @@ namespace VBClassicExtensibility
         internal VBComponent Load(vbext_ComponentType type, string name, string fileName)
         {
             var component = new VBComponent(this, type, name);
-            if (File.Exists(fileName) && new FileInfo(fileName).Length > 0) component.CodeModule.AddFromString(File.ReadAllText(fileName));
+            if (File.Exists(fileName) && new FileInfo(fileName).Length > 0) component.CodeModule.AddFromString(Regex.Replace(File.ReadAllText(fileName), "^Attribute VB_Name = .*\r?\n?", "", RegexOptions.Multiline));
             if (fileName != "") component.SetFileName(fileName);
             Items.Add(component);
             return component;
         }
-        // The file's extension gives the component's type; its text is the component's code.
+        // The file's extension gives the component's type, its VB_Name line the component's name and
+        // the rest of its text the component's code.
         public VBComponent AddFile(string fileName, bool relatedDocument = false)
         {
+            var name = File.Exists(fileName) ? Regex.Match(File.ReadAllText(fileName), "^Attribute VB_Name = \"(.*)\"", RegexOptions.Multiline).Groups[1].Value : "";
             var extension = Path.GetExtension(fileName).ToLowerInvariant();
             var type = relatedDocument ? vbext_ComponentType.vbext_ct_RelatedDocument : extension == ".cls" ? vbext_ComponentType.vbext_ct_ClassModule : extension == ".frm" ? vbext_ComponentType.vbext_ct_VBForm : extension == ".ctl" ? vbext_ComponentType.vbext_ct_UserControl : vbext_ComponentType.vbext_ct_StdModule;
             Parent.Saved = false;
-            return Load(type, Path.GetFileNameWithoutExtension(fileName), fileName);
+            return Load(type, name != "" ? name : Path.GetFileNameWithoutExtension(fileName), fileName);
         }
     }
 
@@ -253,7 +257,8 @@ namespace VBClassicExtensibility
         public bool IsDirty { get; set; }
         public short FileCount => (short)m_fileNames.Count;
         public string get_FileNames(short index) => m_fileNames[index - 1];
-        public Window DesignerWindow() => Designer == null ? null : new Window(Collection.Parent.Name + " - " + Name + " (Form)", vbext_WindowType.vbext_wt_Designer);
+        // Showing the designer window opens the designer and closing it closes the designer.
+        public Window DesignerWindow() => Designer == null ? null : new Window(Collection.Parent.Name + " - " + Name + " (Form)", vbext_WindowType.vbext_wt_Designer) { Visible = HasOpenDesigner, VisibleChanged = visible => HasOpenDesigner = visible };
         public void Reload() => IsDirty = false;
         internal void SetFileName(string fileName)
         {
@@ -262,7 +267,7 @@ namespace VBClassicExtensibility
         public void SaveAs(string fileName)
         {
             SetFileName(fileName);
-            File.WriteAllText(fileName, CodeModule.CountOfLines > 0 ? CodeModule.get_Lines(1, CodeModule.CountOfLines) : "");
+            File.WriteAllText(fileName, "Attribute VB_Name = \"" + Name + "\"\r\n" + (CodeModule.CountOfLines > 0 ? CodeModule.get_Lines(1, CodeModule.CountOfLines) : ""));
             IsDirty = false;
         }
     }
@@ -429,6 +434,7 @@ namespace VBClassicExtensibility
             Properties.Changed = (name, oldValue) =>
             {
                 if (name == "Name" && oldValue != null && AllControls != null) AllControls.Form.Events.ControlsEvents(AllControls.Form, events => events.RaiseItemRenamed(this, (string)oldValue, (int)Properties.Item("Index").Value));
+                if (name == "TabIndex" && oldValue != null && AllControls != null && !AllControls.Renumbering) AllControls.MoveTabIndex(this);
             };
         }
         public string ProgId { get; set; }
@@ -452,11 +458,31 @@ namespace VBClassicExtensibility
         }
     }
 
+    // The font that the IDE gives a new control.
+    public class StdFont
+    {
+        public string Name { get; set; } = "MS Sans Serif";
+        public decimal Size { get; set; } = 8.25m;
+        public bool Bold { get; set; }
+    }
+
     public class VBControls : StandInCollection<VBControl>
     {
         public VBControls(VBForm form) : base(control => (string)control.Properties.Item("Name").Value) { Form = form; }
         internal VBForm Form { get; }
+        internal bool Renumbering;
         public new void Remove(VBControl control) => Delete(control);
+        // Keeps the form's tab indexes unique: the control takes its new place and the others move
+        // to make room.
+        internal void MoveTabIndex(VBControl moved)
+        {
+            var order = Items.FindAll(item => item != moved);
+            order.Sort((first, second) => Convert.ToInt32(first.Properties.Item("TabIndex").Value).CompareTo(Convert.ToInt32(second.Properties.Item("TabIndex").Value)));
+            order.Insert(Math.Min(Convert.ToInt32(moved.Properties.Item("TabIndex").Value), order.Count), moved);
+            Renumbering = true;
+            for (var index = 0; index < order.Count; index++) order[index].Properties.Set("TabIndex", index);
+            Renumbering = false;
+        }
         // Removes a control with the controls it contains.
         internal void Delete(VBControl control)
         {
@@ -493,6 +519,7 @@ namespace VBClassicExtensibility
             control.Properties.Set("Width", 1215);
             control.Properties.Set("Height", 495);
             control.Properties.Set("Tag", "");
+            control.Properties.Set("Font", new StdFont());
             control.Properties.Set(typeName == "TextBox" || typeName == "ComboBox" ? "Text" : "Caption", baseName + number);
             if (typeName == "CommandButton")
             {
@@ -539,7 +566,17 @@ namespace VBClassicExtensibility
         }
         public string Caption { get; set; }
         public vbext_WindowType Type { get; }
-        public bool Visible { get; set; }
+        private bool m_visible;
+        internal Action<bool> VisibleChanged;
+        public bool Visible
+        {
+            get => m_visible;
+            set
+            {
+                m_visible = value;
+                VisibleChanged?.Invoke(value);
+            }
+        }
         public void Close() => Visible = false;
     }
 

@@ -82,13 +82,13 @@ public class HostTests
     public void CloseGuardCancelsClosingOnlyWhenThePolicyPreventsIt()
     {
         var vbe = CreateVbe();
-        var host = Connect(vbe, out _);
-        using (new SolutionCloseGuard(host, new ClosePolicy(CloseReason.CloseSolution)))
-        {
-            host.Solution.Close(false);
-            Assert.Equal(2, vbe.VBProjects.Count);
-        }
+        var host = Connect(vbe, out var connect);
 
+        connect.ClosePolicy.Prevent(CloseReason.CloseSolution);
+        host.Solution.Close(false);
+        Assert.Equal(2, vbe.VBProjects.Count);
+
+        connect.ClosePolicy.Allow(CloseReason.CloseSolution);
         host.Solution.Close(false);
         Assert.Equal(0, vbe.VBProjects.Count);
     }
@@ -246,18 +246,22 @@ public class HostTests
     {
         var vbe = CreateVbe();
         var folder = Path.GetDirectoryName(vbe.VBProjects.FileName());
-        File.WriteAllText(Path.Combine(folder, "modTax.bas"), "Public Function Tax() As Double\r\nEnd Function");
-        var inventory = Connect(vbe, out _).Solution.GetProjectByName("Inventory", ProjectNameKind.Name);
+        File.WriteAllText(Path.Combine(folder, "modTax.bas"), "Attribute VB_Name = \"modLevy\"\r\nPublic Function Tax() As Double\r\nEnd Function");
+        var solution = Connect(vbe, out _).Solution;
+        var inventory = solution.GetProjectByName("Inventory", ProjectNameKind.Name);
+        vbe.VBProjects.Add(vbext_ProjectType.vbext_pt_ActiveXDll);
 
         var notes = inventory.AddProjectItem("Notes", ProjectItemKind.TextFile, "Docs", "Notes.txt");
         var tax = inventory.AddExistingProjectItem(Path.Combine(folder, "modTax.bas"), false);
         tax.SaveAs(Path.Combine(folder, "modDuty.bas"));
         inventory.GetProjectItemByName("frmMain").Delete();
+        var fees = solution.GetProjectByName("Project3", ProjectNameKind.Name).AddProjectItem("modFees", ProjectItemKind.Module, Path.Combine(folder, "Fees"), "modFees.bas");
 
         Assert.True(File.Exists(Path.Combine(folder, "Docs", "Notes.txt")));
         Assert.Equal("Tax", tax.RootCodeElements.Single().GetMembers(MemberOptions.FirstLevel).Single().Name);
         Assert.True(tax.Saved && File.Exists(Path.Combine(folder, "modDuty.bas")));
-        Assert.Equal(new[] { "modStock", "modTax" }, GetItems(inventory).Select(item => item.Name).OrderBy(name => name));
+        Assert.Equal(new[] { "modLevy", "modStock" }, GetItems(inventory).Select(item => item.Name).OrderBy(name => name));
+        Assert.Equal(Path.Combine(folder, "Fees", "modFees.bas"), fees.GetFileName(NameWithPath.WithPath));
     }
 
     [Fact]
@@ -398,6 +402,7 @@ public class HostTests
         var root = designer.RootComponent;
         Assert.Equal("frmMain", root.Name);
         Assert.True(root.IsForm() && root.IsRootComponent());
+        Assert.True(designer.ProjectItem.HasOpenWindowInView(ProjectItemKinds.WithDesigner));
 
         ((Events2)vbe.Events).VBBuildEvents.RaiseEnterRunMode();
 
@@ -417,6 +422,11 @@ public class HostTests
         Assert.Equal("Frame1", controls[1].Parent.Name);
         Assert.Equal("Command1 Command2", Names(controls[0].GetChildrenControls(ExcludeComponentsOptions.None, ControlSortOrder.SortByActualTabIndex, Recursive.No)));
         Assert.Equal("Command2", controls[0].GetNextComponent(controls[1]).Name);
+
+        controls[4].TabIndex = 0;
+
+        Assert.Equal(new[] { 0, 1, 2, 3, 4 }, controls.Select(control => control.TabIndex).OrderBy(tabIndex => tabIndex));
+        Assert.Equal("Frame1", controls[0].GetNextComponent(controls[4]).Name);
     }
 
     [Fact]
@@ -493,6 +503,7 @@ public class HostTests
         Assert.Equal(240 + 1215, button.Right);
         Assert.True(button.IsButton() && !button.IsTextBox() && !button.IsComponentArray());
         Assert.Equal("VB.CommandButton", button.TypeFullName);
+        Assert.Equal("MS Sans Serif", button.GetPropertyValue("Font.Name"));
         Assert.NotNull(button.GetImage(ThemeKind.Light));
     }
 

@@ -2636,7 +2636,11 @@ namespace CalsaFen.HostExtensibility.Implementations
         private static T ConvertPropertyValue<T>(object value)
         {
             T convertedPropertyValue = default(T);
-            if (value != null)
+            if (value is T)
+            {
+                convertedPropertyValue = (T)value;
+            }
+            else if (value != null)
             {
                 convertedPropertyValue = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
             }

@@ -15,10 +15,13 @@ namespace CalsaFen.Adapters
 
         public IHost Host { get; private set; }
 
+        // The policy that the close guard asks; preventing a reason here makes the guard cancel it.
+        public ClosePolicy ClosePolicy { get; } = new ClosePolicy();
+
         public void OnConnection(object application, int connectMode, object addInInst, ref Array custom)
         {
             Host = HostFactory.CreateHost(new OperatingSystemDependencies.OperatingSystem(), application, addInInst, this);
-            m_solutionCloseGuard = new SolutionCloseGuard(Host, new ClosePolicy());
+            m_solutionCloseGuard = new SolutionCloseGuard(Host, ClosePolicy);
         }
 
         public void OnDisconnection(int removeMode, ref Array custom)

@@ -1,5 +1,5 @@
 // The add-in's object model: the base of its extensions and the policy that decides whether
-// closing may go ahead.
+// closing may go ahead, which the add-in can change while it runs.
 using System.Collections.Generic;
 
 namespace CalsaFen.ObjectModel
@@ -20,5 +20,9 @@ namespace CalsaFen.ObjectModel
         }
 
         public bool PreventProjectClosing(CloseReason closeReason) => m_preventedReasons.Contains(closeReason);
+
+        public void Prevent(CloseReason closeReason) => m_preventedReasons.Add(closeReason);
+
+        public void Allow(CloseReason closeReason) => m_preventedReasons.Remove(closeReason);
     }
 }
