@@ -206,23 +206,26 @@ namespace VBClassicExtensibility
             Parent.Saved = false;
             return component;
         }
+        // Reads the file once: its VB_Name line names the component when no name is given, and the
+        // rest of its text is the component's code.
         internal VBComponent Load(vbext_ComponentType type, string name, string fileName)
         {
-            var component = new VBComponent(this, type, name);
-            if (File.Exists(fileName) && new FileInfo(fileName).Length > 0) component.CodeModule.AddFromString(Regex.Replace(File.ReadAllText(fileName), "^Attribute VB_Name = .*\r?\n?", "", RegexOptions.Multiline));
+            var text = File.Exists(fileName) ? File.ReadAllText(fileName) : "";
+            var vbNameLine = Regex.Match(text, "^Attribute VB_Name = \"(.*)\"\r?\n?", RegexOptions.Multiline);
+            var component = new VBComponent(this, type, name ?? (vbNameLine.Success ? vbNameLine.Groups[1].Value : Path.GetFileNameWithoutExtension(fileName)));
+            if (text.Length > 0) component.CodeModule.AddFromString(text.Remove(vbNameLine.Index, vbNameLine.Length));
             if (fileName != "") component.SetFileName(fileName);
             Items.Add(component);
             return component;
         }
-        // The file's extension gives the component's type, its VB_Name line the component's name and
-        // the rest of its text the component's code.
+        // The file's extension gives the component's type and its VB_Name line, or else its name,
+        // the component's name.
         public VBComponent AddFile(string fileName, bool relatedDocument = false)
         {
-            var name = File.Exists(fileName) ? Regex.Match(File.ReadAllText(fileName), "^Attribute VB_Name = \"(.*)\"", RegexOptions.Multiline).Groups[1].Value : "";
             var extension = Path.GetExtension(fileName).ToLowerInvariant();
             var type = relatedDocument ? vbext_ComponentType.vbext_ct_RelatedDocument : extension == ".cls" ? vbext_ComponentType.vbext_ct_ClassModule : extension == ".frm" ? vbext_ComponentType.vbext_ct_VBForm : extension == ".ctl" ? vbext_ComponentType.vbext_ct_UserControl : vbext_ComponentType.vbext_ct_StdModule;
             Parent.Saved = false;
-            return Load(type, name != "" ? name : Path.GetFileNameWithoutExtension(fileName), fileName);
+            return Load(type, null, fileName);
         }
     }
 
