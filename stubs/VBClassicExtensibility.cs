@@ -219,9 +219,10 @@ namespace VBClassicExtensibility
             return component;
         }
         // The file's extension gives the component's type and its VB_Name line, or else its name,
-        // the component's name.
+        // the component's name. A file that does not exist is an error and adds nothing.
         public VBComponent AddFile(string fileName, bool relatedDocument = false)
         {
+            if (!File.Exists(fileName)) throw new FileNotFoundException("File not found: '" + fileName + "'", fileName);
             var extension = Path.GetExtension(fileName).ToLowerInvariant();
             var type = relatedDocument ? vbext_ComponentType.vbext_ct_RelatedDocument : extension == ".cls" ? vbext_ComponentType.vbext_ct_ClassModule : extension == ".frm" ? vbext_ComponentType.vbext_ct_VBForm : extension == ".ctl" ? vbext_ComponentType.vbext_ct_UserControl : vbext_ComponentType.vbext_ct_StdModule;
             Parent.Saved = false;
@@ -475,23 +476,26 @@ namespace VBClassicExtensibility
         internal VBForm Form { get; }
         internal bool Renumbering;
         public new void Remove(VBControl control) => Delete(control);
-        // Keeps the form's tab indexes unique: the control takes its new place and the others move
-        // to make room.
+        // The controls that have a tab index: the IDE gives none to a timer, menu, line, shape or image.
+        internal List<VBControl> Tabbed => Items.FindAll(item => item.Properties.Items.Exists(property => property.Name == "TabIndex"));
+        // Keeps the form's tab indexes unique and numbered from 0: a moved control takes its new
+        // place and the others move to make room; with no control moved, the gaps close.
         internal void MoveTabIndex(VBControl moved)
         {
-            var order = Items.FindAll(item => item != moved);
+            var order = Tabbed.FindAll(item => item != moved);
             order.Sort((first, second) => Convert.ToInt32(first.Properties.Item("TabIndex").Value).CompareTo(Convert.ToInt32(second.Properties.Item("TabIndex").Value)));
-            order.Insert(Math.Min(Convert.ToInt32(moved.Properties.Item("TabIndex").Value), order.Count), moved);
+            if (moved != null) order.Insert(Math.Min(Convert.ToInt32(moved.Properties.Item("TabIndex").Value), order.Count), moved);
             Renumbering = true;
             for (var index = 0; index < order.Count; index++) order[index].Properties.Set("TabIndex", index);
             Renumbering = false;
         }
-        // Removes a control with the controls it contains.
+        // Removes a control with the controls it contains; the rest close the gap in the tab order.
         internal void Delete(VBControl control)
         {
             foreach (var child in Items.FindAll(item => item.Container == control)) Delete(child);
             control.InSelection = false;
             Items.Remove(control);
+            MoveTabIndex(null);
             Form.Events.ControlsEvents(Form, events => events.RaiseItemRemoved(control));
         }
     }
@@ -499,6 +503,7 @@ namespace VBClassicExtensibility
     public class ContainedVBControls : StandInCollection<VBControl>
     {
         private static readonly Dictionary<string, string> s_namePrefixes = new Dictionary<string, string> { { "CommandButton", "Command" }, { "TextBox", "Text" }, { "CheckBox", "Check" }, { "OptionButton", "Option" }, { "ComboBox", "Combo" }, { "ListBox", "List" }, { "PictureBox", "Picture" } };
+        private static readonly string[] s_withoutTabIndex = { "VB.Timer", "VB.Menu", "VB.Line", "VB.Shape", "VB.Image" };
         private readonly VBControls m_all;
         private readonly object m_container;
         public ContainedVBControls(VBControls all, object container) : base(control => (string)control.Properties.Item("Name").Value)
@@ -516,7 +521,7 @@ namespace VBClassicExtensibility
             while (m_all.Items.Exists(item => (string)item.Properties.Item("Name").Value == baseName + number)) number++;
             control.Properties.Set("Name", baseName + number);
             control.Properties.Set("Index", -1);
-            control.Properties.Set("TabIndex", m_all.Count);
+            if (Array.IndexOf(s_withoutTabIndex, progId) < 0) control.Properties.Set("TabIndex", m_all.Tabbed.Count);
             control.Properties.Set("Left", 120);
             control.Properties.Set("Top", 120 + 600 * Count);
             control.Properties.Set("Width", 1215);

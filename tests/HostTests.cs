@@ -256,10 +256,12 @@ public class HostTests
         tax.SaveAs(Path.Combine(folder, "modDuty.bas"));
         inventory.GetProjectItemByName("frmMain").Delete();
         var fees = solution.GetProjectByName("Project3", ProjectNameKind.Name).AddProjectItem("modFees", ProjectItemKind.Module, Path.Combine(folder, "Fees"), "modFees.bas");
+        var missing = inventory.AddExistingProjectItem(Path.Combine(folder, "missing.bas"), false);
 
         Assert.True(File.Exists(Path.Combine(folder, "Docs", "Notes.txt")));
         Assert.Equal("Tax", tax.RootCodeElements.Single().GetMembers(MemberOptions.FirstLevel).Single().Name);
         Assert.True(tax.Saved && File.Exists(Path.Combine(folder, "modDuty.bas")));
+        Assert.Null(missing);
         Assert.Equal(new[] { "modLevy", "modStock" }, GetItems(inventory).Select(item => item.Name).OrderBy(name => name));
         Assert.Equal(Path.Combine(folder, "Fees", "modFees.bas"), fees.GetFileName(NameWithPath.WithPath));
     }
@@ -415,18 +417,25 @@ public class HostTests
     public void ComponentsAreListedInTabOrderWithinTheirContainers()
     {
         var designer = OpenDesigner(out _);
+        var timer = designer.CreateComponent("VB.Timer", "tmrClock", null);
 
-        var controls = designer.GetComponents(ComponentViewKind.List, ComponentsToInclude.Controls, ExcludeComponentsOptions.RootComponent, ControlSortOrder.SortByActualTabIndex);
+        var controls = designer.GetComponents(ComponentViewKind.List, ComponentsToInclude.Controls, ExcludeComponentsOptions.RootComponent | ExcludeComponentsOptions.ExcludeComponentExWithoutTabIndexProperty, ControlSortOrder.SortByActualTabIndex);
 
+        Assert.Equal(-1, timer.TabIndex);
         Assert.Equal("Frame1 Command1 Command2 Text1 Label1", Names(controls));
         Assert.Equal("Frame1", controls[1].Parent.Name);
         Assert.Equal("Command1 Command2", Names(controls[0].GetChildrenControls(ExcludeComponentsOptions.None, ControlSortOrder.SortByActualTabIndex, Recursive.No)));
         Assert.Equal("Command2", controls[0].GetNextComponent(controls[1]).Name);
+        Assert.Null(controls[0].GetNextComponent(controls[4]));
 
         controls[4].TabIndex = 0;
 
         Assert.Equal(new[] { 0, 1, 2, 3, 4 }, controls.Select(control => control.TabIndex).OrderBy(tabIndex => tabIndex));
         Assert.Equal("Frame1", controls[0].GetNextComponent(controls[4]).Name);
+
+        designer.DestroyComponent(controls[0]);
+
+        Assert.Equal("Text1", designer.RootComponent.GetNextComponent(controls[4]).Name);
     }
 
     [Fact]
