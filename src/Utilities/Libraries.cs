@@ -67,7 +67,7 @@ namespace CalsaFen.Utilities
     public static class PathLibrary
     {
         public static string CombinePaths(string path1, string path2) => Path.Combine(path1, path2);
-        public static string GetDirectoryNameFromPath(string path) => path.Length == 0 ? "" : Path.GetDirectoryName(path);
+        public static string GetDirectoryNameFromPath(string path) => path == "" ? "" : Path.GetDirectoryName(path);
         public static string GetFileNameFromPath(string path) => Path.GetFileName(path);
         public static string GetFileNameWithoutExtension(string path) => Path.GetFileNameWithoutExtension(path);
         public static string GetExtensionFromPath(string path) => Path.GetExtension(path);
