@@ -89,8 +89,11 @@ public class HostTests
         Assert.Equal(2, vbe.VBProjects.Count);
 
         connect.ClosePolicy.Allow(CloseReason.CloseSolution);
+        var groupFileName = vbe.VBProjects.FileName();
+        File.Delete(groupFileName);
         host.Solution.Close(false);
         Assert.Equal(0, vbe.VBProjects.Count);
+        Assert.False(File.Exists(groupFileName));
     }
 
     [Fact]
@@ -123,10 +126,14 @@ public class HostTests
         var raised = new List<string>();
         host.Solution.SolutionClosing += (sender, e) => raised.Add("closing " + vbe.VBProjects.Count);
         host.Solution.SolutionClosed += (sender, e) => raised.Add("closed " + vbe.VBProjects.Count);
+        host.Solution.ProjectRemoved += (sender, e) => raised.Add("removed " + e.Project.Name);
 
         host.Solution.Close(true);
+        // Outside testing, the removals wait for the solution's Windows Forms timer.
+        for (var until = DateTime.Now.AddSeconds(5); raised.Count < 5 && DateTime.Now < until; System.Threading.Thread.Sleep(10))
+            System.Windows.Forms.Application.DoEvents();
 
-        Assert.Equal(new[] { "closing 2", "closed 0" }, raised);
+        Assert.Equal(new[] { "closing 2", "closed 0", "removed Inventory", "removed Pricing", "removed Project1" }, raised);
         Assert.False(host.Solution.IsOpen());
         Assert.True(File.Exists(groupFileName));
     }

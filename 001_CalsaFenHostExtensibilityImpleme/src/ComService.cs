@@ -181,7 +181,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                         // For example, three unreleased code panes give "There are instances (3)
                         // of …CodePane not released." The count is formatted with the invariant
                         // culture so the text does not vary by locale.
-                        throw new InvalidCastException(
+                        throw new InvalidOperationException(
                             "There are instances (" + list.Count.ToString(CultureInfo.InvariantCulture) + ") of " +
                             name + " not released.");
                     }
@@ -909,8 +909,8 @@ SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope
         /// Finds a pane's window by matching captions instead of reading CodePane.Window. It first
         /// needs the module name; a null or empty name skips the search and returns null. Otherwise
         /// it reaches Windows through the pane's VBE and scans code and designer windows in
-        /// collection order. It returns the first window whose caption contains the module name as
-        /// a raw Window, which GetWindowFromCodePane then registers.
+        /// collection order. It returns the first window whose caption holds " - " and " (" around
+        /// the module name as a raw Window, which GetWindowFromCodePane then registers.
         /// </summary>
         private Window GetWindowFromCodePaneAtRuntime(CodePane codePane)
         {
@@ -973,12 +973,12 @@ SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope
                                         name = w.Caption;
                                         if (!String.IsNullOrEmpty(name))
                                         {
-                                            // Matching is by substring. With the module name
-                                            // "Form1", a caption such as "Proj - Form1 (Code)"
-                                            // matches, and so does any caption containing
-                                            // "Form12". The first such window in collection order
-                                            // wins.
-                                            if (name.Contains(moduleName))
+                                            // The module name must stand between " - " and " (".
+                                            // With the module name "Form1", a caption such as
+                                            // "Proj - Form1 (Code)" matches, while one holding
+                                            // "Form12" does not. The first such window in
+                                            // collection order wins.
+                                            if (name.Contains(" - " + moduleName + " ("))
                                             {
                                                 window = w;
                                             }

@@ -72,6 +72,12 @@ namespace CalsaFen.HostExtensibility.Implementations
         private IComponent m_parentComponent;
 
         /// <summary>
+        /// The container's wrapper when GetParent made the parent. This instance owns it, so
+        /// Dispose releases it, whether the container is a form or a control.
+        /// </summary>
+        private ITraceableComObject m_ownedParentTraceableComObject;
+
+        /// <summary>
         /// The nullable flags mean "not computed yet". Once a flag holds a value, the matching
         /// check is never run again for this instance.
         /// </summary>
@@ -176,6 +182,12 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     m_traceableComObject.Release();
                     m_traceableComObject = null;
+                }
+                if (m_ownedParentTraceableComObject != null)
+                {
+                    m_ownedParentTraceableComObject.Release();
+                    m_ownedParentTraceableComObject = null;
+                    m_parentComponent = null;
                 }
             }
             m_form = null;
@@ -1429,6 +1441,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 if (parentTraceableComObject != null)
                 {
                     parentComponentEx = new ComponentEx(m_registry, m_host, parentTraceableComObject, m_designerHost, null);
+                    m_ownedParentTraceableComObject = parentTraceableComObject;
                 }
             }
             return parentComponentEx;
@@ -1782,6 +1795,13 @@ namespace CalsaFen.HostExtensibility.Implementations
                             }
                         }
                     }
+                    // Only the button found is handed out, so every other wrapper made for the
+                    // search is released.
+                    foreach (IComponent candidate in componentEx)
+                    {
+                        if (candidate != button)
+                            candidate.Dispose();
+                    }
                 }
             }
             return button;
@@ -1898,6 +1918,13 @@ namespace CalsaFen.HostExtensibility.Implementations
                                 nextComponent = candidateComponent;
                                 break;
                             }
+                        }
+                        // Only the sibling found is handed out, so every other wrapper made for
+                        // the search is released.
+                        foreach (IComponent candidateComponent in siblingComponents)
+                        {
+                            if (candidateComponent != nextComponent)
+                                candidateComponent.Dispose();
                         }
                     }
                 }

@@ -1199,7 +1199,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             if (traceableComObjectProjectItems is object)
             {
                 VBComponents projectItemsVb6 = traceableComObjectProjectItems.ComObject;
-                TraceableComObject<VBComponent> traceableComObjectFile;
+                TraceableComObject<VBComponent> traceableComObjectFile = null;
                 try
                 {
                     // GetFileName returns "" for a project with no file name, so the directory and
@@ -1238,6 +1238,13 @@ namespace CalsaFen.HostExtensibility.Implementations
                     // file; without this step the project file on disk would not yet list the
                     // item.
                     m_project.SaveAs(m_project.FileName);
+                }
+                catch
+                {
+                    // No ProjectItemEx takes the new component's wrapper when a step throws, so it
+                    // is released before the exception goes on.
+                    traceableComObjectFile?.Release();
+                    throw;
                 }
                 finally
                 {

@@ -324,6 +324,10 @@ namespace CalsaFen.HostExtensibility.Implementations
                     if (hasChildrenProjectItemsNotSaved)
                         break;
                 }
+
+                // The children were built for this check alone, so each one is released here.
+                foreach (ProjectItemEx projectItem in projectItems)
+                    projectItem.Dispose();
             }
 
             return hasChildrenProjectItemsNotSaved;
@@ -1212,11 +1216,12 @@ namespace CalsaFen.HostExtensibility.Implementations
         }
 
         /// <summary>
-        /// Clears the cached text document so TextDocument builds a new one after the component
-        /// reloads; m_file must be set, so this applies to file items only.
+        /// Disposes and clears the cached text document so TextDocument builds a new one after the
+        /// component reloads; m_file must be set, so this applies to file items only.
         /// </summary>
         internal void Reload()
         {
+            m_textDocumentEx?.Dispose();
             m_textDocumentEx = null;
             m_file.Reload();
         }

@@ -37,14 +37,14 @@ namespace CalsaFen.HostExtensibility.Implementations
         private readonly VBE m_vbe;
         /// <summary>
         /// Delays the ProjectRemoved event. Its Tick handler is attached once in the constructor
-        /// and stops the timer on the first tick, so each Start yields one raise.
+        /// and stops the timer on the first tick, which raises every removal stored meanwhile.
         /// </summary>
         private Timer m_patchTimer;
         /// <summary>
-        /// Holds the removed project between ProjectsEventsItemRemoved and the delayed
-        /// RaiseProjectRemovedEvent, which disposes it and sets it back to null.
+        /// Holds the removed projects between ProjectsEventsItemRemoved and the delayed
+        /// RaiseProjectRemovedEvent, which takes each one out in order and disposes it.
         /// </summary>
-        private IProject m_projectRemoved;
+        private readonly List<IProject> m_projectsRemoved = new List<IProject>();
         private TraceableComObject<VBProjectsEvents> m_traceableComObjectProjectsEvents;
         private VBProjectsEvents m_projectsEvents;
 
@@ -550,7 +550,8 @@ namespace CalsaFen.HostExtensibility.Implementations
         }
 
         /// <summary>
-        /// Stopping first makes this a one-shot delay, so a removal is raised once per Start.
+        /// Stopping first makes this a one-shot delay, so the removals stored are raised once per
+        /// Start.
         /// </summary>
         private void m_patchTimer_Tick(object sender, EventArgs e)
         {
@@ -566,30 +567,33 @@ namespace CalsaFen.HostExtensibility.Implementations
         }
 
         /// <summary>
-        /// Raises ProjectRemoved for the stored project, then disposes and clears it in finally, so
-        /// a throwing handler still leaves the field empty. Nothing happens when no project is
+        /// Raises ProjectRemoved for each stored project in the order they were removed. Each one
+        /// is taken out of the list before its handlers run and disposed in finally, so a throwing
+        /// handler leaves it neither stored nor undisposed. Nothing happens when no project is
         /// stored, for example when the timer ticks after a synchronous raise in testing.
         /// </summary>
         private void RaiseProjectRemovedEvent()
         {
-            if (m_projectRemoved != null)
+            while (m_projectsRemoved.Count > 0)
             {
+                IProject projectRemoved = m_projectsRemoved[0];
+                m_projectsRemoved.RemoveAt(0);
                 try
                 {
-                    ProjectRemoved.Invoke(this, new ProjectEventArgs(m_projectRemoved));
+                    ProjectRemoved.Invoke(this, new ProjectEventArgs(projectRemoved));
                 }
                 finally
                 {
-                    ((IDisposable)m_projectRemoved).Dispose();
-                    m_projectRemoved = null;
+                    ((IDisposable)projectRemoved).Dispose();
                 }
             }
         }
 
         /// <summary>
-        /// With subscribers, the removed project is kept in m_projectRemoved. Outside testing it is
-        /// raised from the timer 100 ms later on the UI message loop; under any testing kind it is
-        /// raised immediately. Without subscribers the wrapper is simply released.
+        /// With subscribers, the removed project is added to m_projectsRemoved. Outside testing it
+        /// is raised from the timer 100 ms later on the UI message loop, with any other project
+        /// removed in the meantime; under any testing kind it is raised immediately. Without
+        /// subscribers the wrapper is simply released.
         /// </summary>
         private void ProjectsEventsItemRemoved(VBProject project)
         {
@@ -600,7 +604,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     if (ProjectRemoved != null)
                     {
-                        m_projectRemoved = new ProjectEx(m_operatingSystem, m_host, traceableComObjectProject);
+                        m_projectsRemoved.Add(new ProjectEx(m_operatingSystem, m_host, traceableComObjectProject));
 
                         if (m_host.TestingKind == TestingKind.None)
                         {
@@ -626,9 +630,10 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         /// <summary>
         /// If the group has a file name, it is saved first: a name with no directory is saved to
-        /// Temp.vbg in the temp folder, otherwise in place. An ActiveX DLL project is then added
-        /// and its wrapper released, the temp file is deleted quietly, and every project is
-        /// removed, always taking item 1 until the count reaches zero.
+        /// Temp.vbg in the temp folder, otherwise in place, which only saveFirst asks for. An
+        /// ActiveX DLL project is then added and its wrapper released, the temp file is deleted
+        /// quietly, and every project is removed, always taking item 1 until the count reaches
+        /// zero.
         /// </summary>
         private void CloseInternal(bool saveFirst)
         {
@@ -653,7 +658,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                             tempFileName = PathLibrary.CombinePaths(tempPath, "Temp.vbg");
                             projects.SaveAs(tempFileName);
                         }
-                        else
+                        else if (saveFirst)
                         {
                             projects.SaveAs(fileName);
                         }
@@ -948,6 +953,13 @@ namespace CalsaFen.HostExtensibility.Implementations
                         }
                     }
                 }
+                catch
+                {
+                    // No ProjectEx takes the new project's wrapper when a step throws, so it is
+                    // released before the exception goes on.
+                    traceableComObjectProject?.Release();
+                    throw;
+                }
                 finally
                 {
                     traceableComObjectProjects.Release();
@@ -1151,6 +1163,12 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     cancel = true;
                     m_foundProjectEx = projectEx;
+                }
+                else if (projectEx != null)
+                {
+                    // A project that does not match is not handed out, so its wrapper is released
+                    // here.
+                    projectEx.Dispose();
                 }
             }
 

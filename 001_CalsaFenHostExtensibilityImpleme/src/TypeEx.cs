@@ -1337,9 +1337,11 @@ namespace CalsaFen.HostExtensibility.Implementations
                            }
 
                            //
-                           // We only consider the variables as properties
+                           // We only consider the variables as properties. A name already added
+                           // from a function, a default property or an earlier interface keeps its
+                           // first entry.
 
-                           if (propertyType != null)
+                           if (propertyType != null && members.ContainsKey(memberName) == false)
                            {
                               // Variables are always recorded as browsable; browsability was
                               // already checked above.
@@ -2955,10 +2957,8 @@ namespace CalsaFen.HostExtensibility.Implementations
                   result = m_host.GetTypeFromFullName("Date");
                   break;
                case VarEnum.VT_DECIMAL:
-                  result = m_host.GetTypeFromFullName("Currency");
-                  break;
                case VarEnum.VT_CY:
-                  result = m_host.GetTypeFromFullName("Double");
+                  result = m_host.GetTypeFromFullName("Currency");
                   break;
                case VarEnum.VT_VARIANT:
                   result = m_host.GetTypeFromFullName("Variant");
@@ -3445,8 +3445,8 @@ namespace CalsaFen.HostExtensibility.Implementations
 
 
       /// <summary>
-      /// A function needs Kind equal to Method; a member needs Kind equal to one of the three
-      /// property flags.
+      /// A function needs Kind equal to Method; a member needs Kind to carry at least one of the
+      /// three property flags, as a property with get and let entries carries two.
       /// </summary>
       public bool HasMember(string memberName, CodeElementKind codeElementKind)
       {
@@ -3464,13 +3464,9 @@ namespace CalsaFen.HostExtensibility.Implementations
                   }
                   break;
                case CodeElementKind.Member:
-                  switch (memberInfo.Kind)
+                  if ((memberInfo.Kind & (MemberKind.PropertyGet | MemberKind.PropertyLet | MemberKind.PropertySet)) != 0)
                   {
-                     case MemberKind.PropertyGet:
-                     case MemberKind.PropertyLet:
-                     case MemberKind.PropertySet:
-                        result = true;
-                        break;
+                     result = true;
                   }
                   break;
             }
