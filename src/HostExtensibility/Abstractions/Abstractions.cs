@@ -1,5 +1,5 @@
-// The host-extensibility abstractions that the implementations in 001_CalsaFenHostExtensibilityImpleme
-// and the adapters in 002_CalsaFenAdapters program against.
+// The host-extensibility abstractions that the implementations in HostExtensibility/Implementations
+// and the adapters in Adapters program against.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
