@@ -27,7 +27,7 @@ namespace CalsaFen.Adapters
         public void OnDisconnection(int removeMode, ref Array custom)
         {
             m_solutionCloseGuard.Dispose();
-            ((IDisposable)Host).Dispose();
+            Host.Dispose();
             Host = null;
         }
     }

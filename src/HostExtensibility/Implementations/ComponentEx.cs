@@ -205,8 +205,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         /// </summary>
         public override string ToString()
         {
-            string componentName = Name;
-            return componentName;
+            return Name;
         }
 
         #endregion
@@ -295,8 +294,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                string name = GetNameInternal();
-                return name;
+                return GetNameInternal();
             }
             // Returns without doing anything when there is no designer host, no wrapped object, or
             // no component list. An empty name throws, and the message is built from the current
@@ -393,8 +391,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                     m_cachedIsComponentWithWritableNameProperty = IsComponentWithWritableProperty(propertyName);
                 }
             }
-            bool isComponentWithWritableNameProperty = m_cachedIsComponentWithWritableNameProperty.Value;
-            return isComponentWithWritableNameProperty;
+            return m_cachedIsComponentWithWritableNameProperty.Value;
         }
 
         public bool IsComponentWithWritableTabIndexProperty()
@@ -403,8 +400,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             {
                 m_cachedIsComponentWithWritableTabIndexProperty = IsComponentWithWritableProperty("TabIndex");
             }
-            bool isComponentWithWritableTabIndexProperty = (bool)m_cachedIsComponentWithWritableTabIndexProperty;
-            return isComponentWithWritableTabIndexProperty;
+            return (bool)m_cachedIsComponentWithWritableTabIndexProperty;
         }
 
         public bool IsComponentWithTabIndexProperty()
@@ -413,8 +409,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             {
                 m_cachedIsComponentWithTabIndexProperty = GetIsComponentWithTabIndexProperty();
             }
-            bool isComponentWithTabIndexProperty = m_cachedIsComponentWithTabIndexProperty.Value;
-            return isComponentWithTabIndexProperty;
+            return m_cachedIsComponentWithTabIndexProperty.Value;
         }
 
         /// <summary>
@@ -424,8 +419,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         public bool IsComponentWithBrowsableAndWritableTextProperty()
         {
             string propertyName = GetTextPropertyName();
-            bool isComponentWithBrowsableAndWritableTextProperty = IsComponentWithBrowsableAndWritableProperty(propertyName);
-            return isComponentWithBrowsableAndWritableTextProperty;
+            return IsComponentWithBrowsableAndWritableProperty(propertyName);
         }
 
         /// <summary>
@@ -865,8 +859,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         /// </summary>
         public bool IsComponentArray()
         {
-            bool isComponentArray = IsComponentArray(Name);
-            return isComponentArray;
+            return IsComponentArray(Name);
         }
 
         public bool IsForm()
@@ -1533,8 +1526,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                int zOrder = 0;
-                return zOrder;
+                return 0;
             }
         }
         
@@ -1629,8 +1621,7 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         private static bool IsComponentWithWritableProperty(string propertyName)
         {
-            bool result = true;
-            return result;
+            return true;
         }
 
         /// <summary>
@@ -1642,7 +1633,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         private bool IsComponentWithBrowsableProperty(string propertyName)
         {
             bool isComponentWithBrowsableProperty = false;
-            TypeEx type = (object)Type as TypeEx;
+            TypeEx type = Type as TypeEx;
             if (type == null)
             {
                 isComponentWithBrowsableProperty = HasProperty(propertyName);
@@ -1815,8 +1806,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                IComponent button = GetButtonWithPropertyValue("Default", true);
-                return button;
+                return GetButtonWithPropertyValue("Default", true);
             }
         }
 
@@ -1824,8 +1814,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                IComponent button = GetButtonWithPropertyValue("Cancel", true);
-                return button;
+                return GetButtonWithPropertyValue("Cancel", true);
             }
         }
 
@@ -2446,8 +2435,7 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         private static List<IComponent> GetAssociatedComponentExs()
         {
-            List<IComponent> associatedComponentExs = null;
-            return associatedComponentExs;
+            return null;
         }
 
         /// <summary>
@@ -2477,8 +2465,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                Size size = new Size(Width, Height);
-                return size;
+                return new Size(Width, Height);
             }
         }
 
@@ -2514,8 +2501,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                Size size = new Size(0, 0);
-                return size;
+                return new Size(0, 0);
             }
         }
         

@@ -782,11 +782,9 @@ namespace CalsaFen.HostExtensibility.Implementations
             {
                 if (componentExs != null)
                 {
-                    string compName;
                     foreach (ComponentEx c in componentExs)
                     {
-                        compName = c.Name;
-                        if (string.Compare(compName, componentName, StringComparison.OrdinalIgnoreCase) == 0)
+                        if (string.Compare(c.Name, componentName, StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             componentEx = c;
                             break;

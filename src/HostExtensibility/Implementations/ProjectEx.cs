@@ -257,8 +257,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                string applicationTitle = GetStringPropertyValue("ApplicationTitle");
-                return applicationTitle;
+                return GetStringPropertyValue("ApplicationTitle");
             }
         }
 
@@ -280,8 +279,7 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         public List<string> GetProjectTypeGuids()
         {
-            var ret = new List<string>();
-            return ret;
+            return new List<string>();
         }
 
         /// <summary>
@@ -534,24 +532,24 @@ namespace CalsaFen.HostExtensibility.Implementations
             TraceableComObject<References> traceableComObjectReferences = m_host.ComService.GetReferencesFromProject(m_project);
             if (traceableComObjectReferences is object)
             {
-                References referencesActiveProjectVb6 = traceableComObjectReferences.ComObject;
+                References referencesVb6 = traceableComObjectReferences.ComObject;
                 try
                 {
                     // The walk runs from Count down to 1 because the collection is one-based and
                     // removing an entry shifts later ones down. With three references where 1 and
                     // 2 are projects, i = 3 keeps, 2 removes and 1 removes. A forward walk would
                     // skip the entry that moves into a removed slot.
-                    int qtyOfFiles = referencesActiveProjectVb6.Count;
-                    for (int i = qtyOfFiles; i >= 1; i -= 1)
+                    int qtyOfReferences = referencesVb6.Count;
+                    for (int i = qtyOfReferences; i >= 1; i -= 1)
                     {
-                        TraceableComObject<Reference> traceableComObjectReference = m_host.ComService.GetReferenceFromReferences(referencesActiveProjectVb6, i);
+                        TraceableComObject<Reference> traceableComObjectReference = m_host.ComService.GetReferenceFromReferences(referencesVb6, i);
                         if (traceableComObjectReference is object)
                         {
                             Reference reference = traceableComObjectReference.ComObject;
                             try
                             {
                                 if (reference.Type == vbext_RefKind.vbext_rk_Project)
-                                    referencesActiveProjectVb6.Remove(reference);
+                                    referencesVb6.Remove(reference);
                             }
                             finally
                             {
@@ -568,7 +566,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     traceableComObjectReferences.Release();
                     traceableComObjectReferences = null;
-                    referencesActiveProjectVb6 = null;
+                    referencesVb6 = null;
                 }
             }
         }
@@ -646,8 +644,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             get
             {
-                var propertyNames = new List<string>();
-                return propertyNames;
+                return new List<string>();
 
             }
         }
@@ -694,8 +691,7 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         internal static bool IsProjectLocked(Host host, VBProject project)
         {
-            bool isLocked = false;
-            return isLocked;
+            return false;
         }
 
         /// <summary>
@@ -735,17 +731,17 @@ namespace CalsaFen.HostExtensibility.Implementations
             TraceableComObject<VBComponents> traceableComObjectProjectItems = GetProjectItems(m_host, m_project);
             if (traceableComObjectProjectItems is object)
             {
-                VBComponents projectItemsActiveProjectVb6 = traceableComObjectProjectItems.ComObject;
+                VBComponents projectItemsVb6 = traceableComObjectProjectItems.ComObject;
                 try
                 {
-                    int qtyOfFiles = projectItemsActiveProjectVb6.Count;
+                    int qtyOfFiles = projectItemsVb6.Count;
                     if (qtyOfFiles > 0)
                     {
                         projectItems = new List<IProjectItem>();
                         // The COM index is one-based, running from 1 to Count.
                         for (int i = 1; i <= qtyOfFiles; i += 1)
                         {
-                            TraceableComObject<VBComponent> traceableComObjectFile = m_host.ComService.GetFileFromFiles(projectItemsActiveProjectVb6, i);
+                            TraceableComObject<VBComponent> traceableComObjectFile = m_host.ComService.GetFileFromFiles(projectItemsVb6, i);
                             if (traceableComObjectFile is object)
                             {
                                 VBComponent file = traceableComObjectFile.ComObject;
@@ -781,7 +777,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     traceableComObjectProjectItems.Release();
                     traceableComObjectProjectItems = null;
-                    projectItemsActiveProjectVb6 = null;
+                    projectItemsVb6 = null;
                 }
             }
 
@@ -835,16 +831,16 @@ namespace CalsaFen.HostExtensibility.Implementations
                 List<IReference> references = null;
                 if (traceableComObjectReferences is object)
                 {
-                    References referencesActiveProjectVb6 = traceableComObjectReferences.ComObject;
+                    References referencesVb6 = traceableComObjectReferences.ComObject;
                     try
                     {
-                        int qtyOfFiles = referencesActiveProjectVb6.Count;
-                        if (qtyOfFiles > 0)
+                        int qtyOfReferences = referencesVb6.Count;
+                        if (qtyOfReferences > 0)
                         {
                             references = new List<IReference>();
-                            for (int i = 1; i <= qtyOfFiles; i += 1)
+                            for (int i = 1; i <= qtyOfReferences; i += 1)
                             {
-                                TraceableComObject<Reference> traceableComObjectReference = m_host.ComService.GetReferenceFromReferences(referencesActiveProjectVb6, i);
+                                TraceableComObject<Reference> traceableComObjectReference = m_host.ComService.GetReferenceFromReferences(referencesVb6, i);
                                 if (traceableComObjectReference is object)
                                 {
                                     IReference reference = null;
@@ -870,7 +866,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                     {
                         traceableComObjectReferences.Release();
                         traceableComObjectReferences = null;
-                        referencesActiveProjectVb6 = null;
+                        referencesVb6 = null;
                     }
                 }
 
@@ -938,16 +934,14 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         public bool IsLanguageAllowed(Languages targetLanguages)
         {
-            bool allowed = IsLanguageAllowed(ProgrammingLanguage, targetLanguages);
-            return allowed;
+            return IsLanguageAllowed(ProgrammingLanguage, targetLanguages);
         }
 
         public List<string> FriendAssemblyNames
         {
             get
             {
-                var friendAssemblyNames = new List<string>();
-                return friendAssemblyNames;
+                return new List<string>();
             }
         }
 
@@ -1227,11 +1221,11 @@ namespace CalsaFen.HostExtensibility.Implementations
                     {
                         componentType = GetComponentType(projectItemKind);
                         traceableComObjectFile = m_host.ComService.AddFileFromFiles(projectItemsVb6, componentType);
-                        VBComponent fileActiveProjectVb6 = traceableComObjectFile.ComObject;
+                        VBComponent fileVb6 = traceableComObjectFile.ComObject;
                         // The component is named before SaveAs, so the saved file carries
                         // projectItemName.
-                        fileActiveProjectVb6.Name = projectItemName;
-                        fileActiveProjectVb6.SaveAs(destinationFileName);
+                        fileVb6.Name = projectItemName;
+                        fileVb6.SaveAs(destinationFileName);
                     }
 
                     // Saving under the current file name writes the new component into the project

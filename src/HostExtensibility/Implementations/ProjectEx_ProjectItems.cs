@@ -447,8 +447,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             string propertyValue = "";
             try
             {
-                object propertyValueCostatless = GetPropertyValue(propertyName);
-                propertyValue = StringLibrary.ObjectToString(propertyValueCostatless);
+                propertyValue = StringLibrary.ObjectToString(GetPropertyValue(propertyName));
             }
             catch (Exception ex)
             {

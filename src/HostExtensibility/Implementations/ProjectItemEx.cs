@@ -549,7 +549,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             containingProject = ContainingProject;
             if (containingProject != null)
             {
-                key = ((ISolutionItem) containingProject).Key;
+                key = containingProject.Key;
                 fileName = GetFileName(NameWithPath.WithPath);
                 if (string.IsNullOrEmpty(fileName))
                 {
@@ -726,7 +726,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             TraceableComObject<VBProject> tcoParent = null;
             VBComponents files = null;
             IProject result = null;
-            IProject result1 = null;
+            IProject projectContainingFile = null;
 
             tcoFiles = m_host.ComService.GetFilesFromFile(m_file);
             try
@@ -758,13 +758,13 @@ namespace CalsaFen.HostExtensibility.Implementations
                         // WORKAROUND: Sometimes ITypeLib_GetParent gets the parent of a class module as the project that clicks on the
                         // find implementation class (bug reported to Microsoft in http://connect.microsoft.com/VisualStudio/feedback/details/554870/vbide-getparent-of-class-module-return-wrong-project).
                         // Search the project that contains the file and use it
-                        result1 = GetProjectContainingFile(Name, ((ISolutionItem) result).Name);
+                        projectContainingFile = GetProjectContainingFile(Name, result.Name);
                         // When no other project holds the item, the originally found project is
                         // kept even though it does not list it.
-                        if (result1 != null)
+                        if (projectContainingFile != null)
                         {
-                            ((IDisposable) result).Dispose();
-                            result = result1;
+                            result.Dispose();
+                            result = projectContainingFile;
                         }
                     }
                 }
@@ -786,7 +786,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             solutionEx = (SolutionEx) m_host.Solution;
             foreach (var project in solutionEx.Projects)
             {
-                if (string.Compare(((ISolutionItem) project).Name, projectNameToExclude, StringComparison.Ordinal) != 0)
+                if (string.Compare(project.Name, projectNameToExclude, StringComparison.Ordinal) != 0)
                 {
                     if (project.GetProjectItemByName(projectItemName) != null)
                     {
@@ -1696,18 +1696,18 @@ namespace CalsaFen.HostExtensibility.Implementations
                 countOfLines = GetCodeModuleCountOfLines();
                 if (countOfLines >= 0)
                 {
-                    int codeModuleCountOfLinesInclusingCommentLine;
+                    int codeModuleCountOfLinesIncludingCommentLine;
                     TextDocumentEx textDocumentEx;
                     IEditPoint editPoint;
                     int charOffset;
 
                     // Add one to include end comment line
-                    codeModuleCountOfLinesInclusingCommentLine = countOfLines + 1;
+                    codeModuleCountOfLinesIncludingCommentLine = countOfLines + 1;
 
                     // The cast relies on TextDocument returning the TextDocumentEx built by this
                     // class.
                     textDocumentEx = (TextDocumentEx) TextDocument;
-                    editPoint = new EditPointEx(m_host, textDocumentEx, codeModuleCountOfLinesInclusingCommentLine, 1);
+                    editPoint = new EditPointEx(m_host, textDocumentEx, codeModuleCountOfLinesIncludingCommentLine, 1);
                     editPoint.MoveToPosition(Position.LineLength);
                     charOffset = editPoint.CharOffset;
 
@@ -1715,14 +1715,14 @@ namespace CalsaFen.HostExtensibility.Implementations
                     // decides between interface and class.
                     if (m_file.Type == vbext_ComponentType.vbext_ct_StdModule)
                     {
-                        rootCodeElement = new CodeElementModule(m_operatingSystem, m_host, this, m_file.Name, "", null, 1, 1, codeModuleCountOfLinesInclusingCommentLine, charOffset,
+                        rootCodeElement = new CodeElementModule(m_operatingSystem, m_host, this, m_file.Name, "", null, 1, 1, codeModuleCountOfLinesIncludingCommentLine, charOffset,
                             1, 1, 1, 1, Access.Public);
                     }
                     else
                     {
                         if (StringLibrary.IsInterfaceName(m_file.Name))
                         {
-                            rootCodeElement = new CodeElementInterface(m_operatingSystem, m_host, this, m_file.Name, "", null, 1, 1, codeModuleCountOfLinesInclusingCommentLine,
+                            rootCodeElement = new CodeElementInterface(m_operatingSystem, m_host, this, m_file.Name, "", null, 1, 1, codeModuleCountOfLinesIncludingCommentLine,
                                 charOffset, 1, 1, 1, 1, Access.Public);
                         }
                         else
@@ -1730,7 +1730,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                             // Forms and MDI forms get their VB base type, and every other class
                             // gets null base types.
                             var baseTypeNames = GetBaseTypeNames();
-                            rootCodeElement = new CodeElementClass(m_operatingSystem, m_host, this, m_file.Name, "", null, 1, 1, codeModuleCountOfLinesInclusingCommentLine,
+                            rootCodeElement = new CodeElementClass(m_operatingSystem, m_host, this, m_file.Name, "", null, 1, 1, codeModuleCountOfLinesIncludingCommentLine,
                                 charOffset, 1, 1, 1, 1, Access.Public, baseTypeNames);
                         }
                     }
@@ -2046,7 +2046,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             {
                 if (m_mustDisposeContainingProject)
                 {
-                    ((IDisposable) m_containingProject).Dispose();
+                    m_containingProject.Dispose();
                     m_containingProject = null;
                 }
             }

@@ -368,7 +368,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     foreach (IProject project in projects)
                     {
-                        ((IDisposable)project).Dispose();
+                        project.Dispose();
                     }
                 }
             }
@@ -584,7 +584,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 }
                 finally
                 {
-                    ((IDisposable)projectRemoved).Dispose();
+                    projectRemoved.Dispose();
                 }
             }
         }

@@ -2790,8 +2790,7 @@ namespace CalsaFen.HostExtensibility.Implementations
          // For a user-defined type the TYPEDESC value carries the reference handle; the mask keeps
          // its low 31 bits so it fits a non-negative int.
          int href = (int)(typeDesc.lpValue.ToInt64() & 0x7fffffff);
-         ComTypes.ITypeInfo userDefinedTypeInfo = GetRefTypeInfoFromTypeInfo(typeInfo, href);
-         return userDefinedTypeInfo;
+         return GetRefTypeInfoFromTypeInfo(typeInfo, href);
       }
 
       /// <summary>
