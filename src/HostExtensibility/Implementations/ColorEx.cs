@@ -33,26 +33,26 @@ namespace CalsaFen.HostExtensibility.Implementations
 
         internal ColorEx(int bgrColorValue)
         {
-            // The masks select bits 0 to 7, 8 to 15 and 16 to 23. For 0x00336699 this gives blue
-            // 0x99, green 0x66 and red 0x33, and the top byte takes no part in the components.
-            const int MASK = 255;
-            const int MASK_2 = MASK * 256;
-            const int MASK_3 = MASK_2 * 256;
+            // The masks select bits 0 to 7, 8 to 15 and 16 to 23. For 0x00336699 this gives red
+            // 0x99, green 0x66 and blue 0x33, and the top byte takes no part in the components.
+            const int RED_MASK = 255;
+            const int GREEN_MASK = RED_MASK * 256;
+            const int BLUE_MASK = GREEN_MASK * 256;
 
-            int blueComponent, greenComponent, redComponent;
-
-            // get blue component
-            blueComponent = bgrColorValue & MASK;
-
-            // get green component
-            greenComponent = bgrColorValue & MASK_2;
-            greenComponent = greenComponent >> 8;
+            int redComponent, greenComponent, blueComponent;
 
             // get red component
-            redComponent = bgrColorValue & MASK_3;
-            redComponent = redComponent >> 16;
+            redComponent = bgrColorValue & RED_MASK;
 
-            m_color = Color.FromArgb(255, blueComponent, greenComponent, redComponent);
+            // get green component
+            greenComponent = bgrColorValue & GREEN_MASK;
+            greenComponent = greenComponent >> 8;
+
+            // get blue component
+            blueComponent = bgrColorValue & BLUE_MASK;
+            blueComponent = blueComponent >> 16;
+
+            m_color = Color.FromArgb(255, redComponent, greenComponent, blueComponent);
 
             // initialize object with default values
             m_bgrColorValue = bgrColorValue;

@@ -369,7 +369,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         /// Turns a null value into an empty string for both the message and the exception payload,
         /// so the exception never carries a null value text.
         /// </summary>
-        private static void ThrowAsignationFailedError(string objectName, string propertyName, object value, string cause)
+        private static void ThrowAssignationFailedError(string objectName, string propertyName, object value, string cause)
         {
             string valueAsString = value == null ? "" : value.ToString();
             throw new PropertyValueAssignationException(
@@ -2095,7 +2095,7 @@ namespace CalsaFen.HostExtensibility.Implementations
             }
             if (!isDone)
             {
-                ThrowAsignationFailedError(Name, propertyName, value, cause);
+                ThrowAssignationFailedError(Name, propertyName, value, cause);
             }
         }
 

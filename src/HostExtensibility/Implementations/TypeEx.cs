@@ -1182,7 +1182,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                if (memberInfo.ParameterCount == 0)
                {
                   // A get without a let or set is read-only and stays false, unless
-                  // IsInstrinsicControlPropertyGetWritable already upgraded its flags.
+                  // IsIntrinsicControlPropertyGetWritable already upgraded its flags.
                   if ((memberKind & MemberKind.PropertyLet) != 0 ||
                        (memberKind & MemberKind.PropertySet) != 0)
                   {
@@ -1736,7 +1736,7 @@ namespace CalsaFen.HostExtensibility.Implementations
       /// 
       /// </summary>
       /// <returns></returns>
-      private bool IsInstrinsicControlPropertyGetWritable(string classFullName, string propertyName)
+      private bool IsIntrinsicControlPropertyGetWritable(string classFullName, string propertyName)
       {
          // Lists properties that intrinsic controls expose only as property get but that count as
          // writable at design time; UpdateMemberInfoKind then gives them full read and write
@@ -3761,7 +3761,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                // receive all three property flags at once.
                if (IsIntrinsicControl(ExcludeNotDraggableFromToolBox.No))
                {
-                  if (IsInstrinsicControlPropertyGetWritable(m_typeFullName, memberInfo.Name))
+                  if (IsIntrinsicControlPropertyGetWritable(m_typeFullName, memberInfo.Name))
                   {
                      memberKind = MemberKind.PropertyGet | MemberKind.PropertyLet | MemberKind.PropertySet;
                   }
