@@ -44,7 +44,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         /// Holds the removed projects between ProjectsEventsItemRemoved and the delayed
         /// RaiseProjectRemovedEvent, which takes each one out in order and disposes it.
         /// </summary>
-        private readonly List<IProject> m_projectsRemoved = new List<IProject>();
+        private readonly Queue<IProject> m_projectsRemoved = new Queue<IProject>();
         private TraceableComObject<VBProjectsEvents> m_traceableComObjectProjectsEvents;
         private VBProjectsEvents m_projectsEvents;
 
@@ -576,8 +576,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         {
             while (m_projectsRemoved.Count > 0)
             {
-                IProject projectRemoved = m_projectsRemoved[0];
-                m_projectsRemoved.RemoveAt(0);
+                IProject projectRemoved = m_projectsRemoved.Dequeue();
                 try
                 {
                     ProjectRemoved.Invoke(this, new ProjectEventArgs(projectRemoved));
@@ -590,7 +589,7 @@ namespace CalsaFen.HostExtensibility.Implementations
         }
 
         /// <summary>
-        /// With subscribers, the removed project is added to m_projectsRemoved. Outside testing it
+        /// With subscribers, the removed project is queued in m_projectsRemoved. Outside testing it
         /// is raised from the timer 100 ms later on the UI message loop, with any other project
         /// removed in the meantime; under any testing kind it is raised immediately. Without
         /// subscribers the wrapper is simply released.
@@ -604,7 +603,7 @@ namespace CalsaFen.HostExtensibility.Implementations
                 {
                     if (ProjectRemoved != null)
                     {
-                        m_projectsRemoved.Add(new ProjectEx(m_operatingSystem, m_host, traceableComObjectProject));
+                        m_projectsRemoved.Enqueue(new ProjectEx(m_operatingSystem, m_host, traceableComObjectProject));
 
                         if (m_host.TestingKind == TestingKind.None)
                         {
